@@ -10,7 +10,6 @@ using Microsoft.Owin.Security.OpenIdConnect;
 using Microsoft.IdentityModel.Tokens;
 using Owin;
 using CydaVio.Applications.Payment.Web.Shared;
-using Microsoft.Owin.Security.Provider;
 using Microsoft.Owin.Infrastructure;
 using Microsoft.Owin.Host.SystemWeb;
 using System.Net;

@@ -14,13 +14,14 @@ using CydaVio.Applications.Payment.Web.Shared;
 using Newtonsoft.Json;
 using CydaVio.Business.DigitalCommerce.PaymentModels.Models.Purchases;
 using log4net;
-using AuthorizationUtil = CydaVio.Applications.Dcom.Account.AuthorizationUtil;
 using Purchases = CydaVio.Business.DigitalCommerce.PaymentModels.Models.Purchases;
 
 #endregion
 
 namespace CydaVio.Applications.Payment.Web.Controllers
 {
+    using AuthorizationUtil = CydaVio.Applications.Dcom.Account.AuthorizationUtil;
+
     /// <summary>
     ///     The Base Payment Controller should contain all shared code between the PaymentController and the
     ///     IntegratedPaymentController. Any Action that needs to be handled differently for either controller, should be made

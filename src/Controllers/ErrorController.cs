@@ -1,6 +1,5 @@
 using System;
 using System.Net.Http;
-using AuthorizationUtil = CydaVio.Applications.Dcom.Account.AuthorizationUtil;
 using CydaVio.Core.Configuration;
 using CydaVio.Applications.Payment.Web.Models;
 using System.Linq;
@@ -15,6 +14,8 @@ using CydaVio.Business.DigitalCommerce.PaymentModels;
 
 namespace CydaVio.Applications.Payment.Web.Controllers
 {
+    using AuthorizationUtil = CydaVio.Applications.Dcom.Account.AuthorizationUtil;
+
     [RoutePrefix("error")]
     public class ErrorController : Controller
     {

@@ -1,5 +1,4 @@
 using CydaVio.Applications.Dcom.Account.AuthorizationUtil;
-using CydaVio.Applications.Dcom.Account.AuthorizationUtil.TokenUtil;
 using CydaVio.Applications.Payment.Web.Models;
 using CydaVio.Applications.Payment.Web.Shared;
 using CydaVio.Business.BlackHawk.Common;

@@ -2,13 +2,8 @@ using System;
 using System.Web;
 using System.Web.Mvc;
 using CydaVio.Applications.Dcom.Account.AuthorizationUtil;
-using CydaVio.Applications.Dcom.Account.Extensions;
-using CydaVio.Applications.Payment.Web.Filters;
 using CydaVio.Applications.Payment.Web.Models;
 using CydaVio.Applications.Payment.Web.Shared;
-using CydaVio.Business.DigitalCommerce.Common.V2.Client;
-using CydaVio.Business.DigitalCommerce.Common.V2.Models;
-using CydaVio.Core.Extensions;
 using CydaVio.Enterprise.Cryptography;
 using Newtonsoft.Json;
 

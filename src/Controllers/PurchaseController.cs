@@ -8,8 +8,6 @@ using System.Web.Mvc;
 using CydaVio.Applications.Dcom.Account.AuthorizationUtil;
 using CydaVio.Applications.Payment.Web.Models;
 using CydaVio.Applications.Payment.Web.Shared;
-using CydaVio.Business.DigitalCommerce.Common.V2.Client;
-using CydaVio.Business.DigitalCommerce.Common.V2.Models;
 using CydaVio.Business.DigitalCommerce.PaymentModels;
 using CydaVio.Business.DigitalCommerce.PaymentModels.Models.Purchases;
 using Newtonsoft.Json;

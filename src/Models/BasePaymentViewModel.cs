@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Mvc;
 using CydaVio.Applications.Payment.Web.Shared;
-using CydaVio.Applications.Payment.Web.Shared.Utilities;
 using CydaVio.Business.BlackHawk.Common;
 using CydaVio.Business.DigitalCommerce.Common.Models.Perks;
 using CydaVio.Business.DigitalCommerce.PaymentModels.Models.ACH;

@@ -1,7 +1,6 @@
 using CydaVio.Business.BlackHawk.Common;
 using CydaVio.Business.DigitalCommerce.PaymentModels.Models.ACH;
 using CydaVio.Business.DigitalCommerce.PaymentModels.Models.Purchases;
-using CydaVio.Configuration;
 using System;
 using System.Collections.Generic;
 using System.Configuration;

@@ -1,6 +1,5 @@
 using CydaVio.Applications.Payment.Web.Configuration;
 using CydaVio.Applications.Payment.Web.Shared;
-using CydaVio.Enterprise.Cryptography.Infrastructure;
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Net.Http;

@@ -1,6 +1,5 @@
 using CydaVio.Applications.Payment.Web.Configuration;
 using CydaVio.Business.DigitalCommerce.PaymentModels.Models.Purchases;
-using CydaVio.Configuration;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,7 +6,6 @@ using CydaVio.Business.BlackHawk.Common;
 using System.Configuration;
 using System.Web;
 using CydaVio.Applications.Payment.Web.Shared;
-using CydaVio.Enterprise.Cryptography.Infrastructure;
 
 namespace CydaVio.Applications.Payment.Web.Models
 {

@@ -10,8 +10,7 @@ using System.Linq;
 using System.Web;
 using System.Text.RegularExpressions;
 using CydaVio.Applications.Payment.Web.Configuration;
-using CydaVio.Applications.Dcom.Account;
-using static CydaVio.Applications.Dcom.Account.AuthorizationUtil;
+using CydaVio.Applications.Dcom.Account.AuthorizationUtil;
 using PaymentModels = CydaVio.Business.DigitalCommerce.PaymentModels;
 
 namespace CydaVio.Applications.Payment.Web.Shared
@@ -338,7 +337,7 @@ namespace CydaVio.Applications.Payment.Web.Shared
         /// </summary>
         public static SavedCard ConfirmCreditCard(string cardRefId)
         {
-            var card = ServiceHelper.GetSavedCards(HttpContext.Current.Session[AuthorizationUtil.SessionKeys.UserGUID].ToString()).SingleOrDefault(x => x.CardReferenceId == cardRefId);
+            var card = ServiceHelper.GetSavedCards(HttpContext.Current.Session[SessionKeys.UserGUID].ToString()).SingleOrDefault(x => x.CardReferenceId == cardRefId);
             if (card == null)
             {
                 throw new Exception("Card mismatch error");

@@ -1,16 +1,11 @@
 using CydaVio.Applications.Payment.Web.Configuration;
-using CydaVio.Applications.Payment.Web.Extensions;
 using CydaVio.Applications.Payment.Web.Models;
 using CydaVio.Business.BlackHawk.Common;
 using CydaVio.Business.BlackHawk.Requests;
 using CydaVio.Business.BlackHawk.Responses;
-using CydaVio.Business.DigitalCommerce.Common.Enums;
 using CydaVio.Business.DigitalCommerce.Common.Models;
-using CydaVio.Business.DigitalCommerce.Common.Models.Card;
 using CydaVio.Business.DigitalCommerce.Common.Models.Locations;
-using CydaVio.Business.DigitalCommerce.Common.Models.OrderAcceptance;
 using CydaVio.Business.DigitalCommerce.Common.Models.Perks;
-using CydaVio.Business.DigitalCommerce.Common.Models.Purchases;
 using CydaVio.Business.DigitalCommerce.PaymentModels.Models.Purchases;
 using CydaVio.Core.Network;
 using Newtonsoft.Json;

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="CydaVio.Applications.Payment.Web.MvcApplication" Language="C#" %>
