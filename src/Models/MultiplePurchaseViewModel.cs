@@ -31,7 +31,7 @@ namespace CydaVio.Applications.Payment.Web.Models
         /// <returns>key</returns>
         public Key Save()
         {
-            return ServiceHelper.SaveMultiplePurchase(new List<Purchase>() { Populate(Purchase1) });
+            return ServiceHelper.SaveMultiplePurchase(new List<Purchase>() { Populate(Purchase1), Populate(Purchase2) });
         }
         private PaymentModels.Purchase Populate(PurchaseViewModel viewModel)
         {

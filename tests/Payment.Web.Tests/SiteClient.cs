@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
 
 namespace Payment.Web.Tests
 {
@@ -15,6 +16,7 @@ namespace Payment.Web.Tests
     public class SiteClient
     {
         public static readonly string SiteUrl = Environment.GetEnvironmentVariable("SITE_URL") ?? "http://127.0.0.1:8080";
+        public static readonly string StubUrl = Environment.GetEnvironmentVariable("STUB_URL") ?? "http://127.0.0.1:8090";
         public static readonly string LogFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../src/App_Data/logs/payment-web.log");
 
         private readonly HttpClient _http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { Timeout = TimeSpan.FromMinutes(3) };
@@ -30,19 +32,48 @@ namespace Payment.Web.Tests
             return Send(new HttpRequestMessage(HttpMethod.Post, Absolute(url)) { Content = new FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.Name, f.Value))) });
         }
 
+        public HttpStatusCode Post(string url, IEnumerable<(string Name, string Value)> form) => Post(url, form.ToArray());
+
+        /// <summary>
+        /// The fields of the last page's form as a browser submits them (unchecked boxes left out),
+        /// with the given fields replaced; a null value leaves the field out.
+        /// </summary>
+        public List<(string Name, string Value)> Form(params (string Name, string Value)[] changes)
+        {
+            var fields = new List<(string Name, string Value)>();
+            string form = Regex.Match(Body, "<form.*?</form>", RegexOptions.Singleline).Value;
+            foreach (Match tag in Regex.Matches(form, "<(input|textarea|select)\\b[^>]*>(?:(?<text>[^<]*)</textarea>)?"))
+            {
+                string name = Attribute(tag.Value, "name"), type = Attribute(tag.Value, "type");
+                if (name == null || ((type == "checkbox" || type == "radio") && !tag.Value.Contains("checked"))) continue;
+                fields.Add((name, tag.Groups[1].Value == "textarea" ? WebUtility.HtmlDecode(tag.Groups["text"].Value.TrimStart('\r', '\n')) : Attribute(tag.Value, "value") ?? ""));
+            }
+            fields.RemoveAll(f => changes.Any(c => c.Name == f.Name));
+            fields.AddRange(changes.Where(c => c.Value != null));
+            return fields;
+        }
+
+        private static string Attribute(string tag, string name)
+        {
+            Match m = Regex.Match(tag, "\\b" + name + "=\"([^\"]*)\"");
+            return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value) : null;
+        }
+
+        /// <summary>The stand-in's own record, to read what a job stored in the back end.</summary>
+        public static JToken Stub(string path)
+        {
+            using (var http = new HttpClient())
+            {
+                return JToken.Parse(http.GetStringAsync(StubUrl + path).Result);
+            }
+        }
+
         public HttpStatusCode PostRaw(string url, string body, string contentType)
         {
             return Send(new HttpRequestMessage(HttpMethod.Post, Absolute(url)) { Content = new StringContent(body, System.Text.Encoding.UTF8, contentType) });
         }
 
         public string Location => Response.Headers.Location?.OriginalString;
-
-        /// <summary>The value of the first form field with this name on the last page.</summary>
-        public string Field(string name)
-        {
-            Match m = Regex.Match(Body, "<input[^>]*name=\"" + Regex.Escape(name) + "\"[^>]*value=\"([^\"]*)\"");
-            return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value) : null;
-        }
 
         public static string ReadLog()
         {

@@ -1,0 +1,83 @@
+using System.Linq;
+using System.Net;
+using CydaVio.Business.DigitalCommerce.PaymentModels.Models.Purchases;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Payment.Web.Tests
+{
+    /// <summary>Jobs 1-4: manual purchase entry and cancellation.</summary>
+    public class PurchaseEntryTests
+    {
+        private readonly SiteClient _site = new SiteClient();
+
+        /// <summary>Saves a purchase through the /purchase form and returns its key.</summary>
+        public static string NewPurchase(SiteClient site, params (string Name, string Value)[] changes)
+        {
+            site.Get("/purchase");
+            Assert.Equal(HttpStatusCode.Found, site.Post("/purchase", site.Form(changes)));
+            return site.Location.Substring(site.Location.IndexOf("id=") + 3);
+        }
+
+        public static JToken PurchaseOfKey(string key) => SiteClient.Stub("/api/purchase/?k=" + key)["results"];
+
+        private static JArray Linked(string key) => (JArray)SiteClient.Stub("/api/purchase/reference/multiple/" + PurchaseOfKey(key)["ReferenceId"])["results"];
+
+        [Fact]
+        public void PurchaseFormSavesThePurchaseAndSendsTheShopperToLogin()
+        {
+            Assert.Equal(HttpStatusCode.OK, _site.Get("/purchase"));
+            Assert.Contains("value=\"47.88\"", _site.Body);
+
+            Assert.Equal(HttpStatusCode.Found, _site.Post("/purchase", _site.Form(("UserGuid", ""), ("TotalAmount", "12.34"))));
+            Assert.StartsWith(SiteClient.SiteUrl + "/login?id=", _site.Location);
+            JToken purchase = PurchaseOfKey(_site.Location.Substring(_site.Location.IndexOf("id=") + 3));
+            Assert.Equal(12.34m, (decimal)purchase["TotalAmount"]);
+            Assert.True(string.IsNullOrEmpty((string)purchase["UserGuid"]));
+            Assert.Equal("Cincinnati", (string)purchase["ShippingAddress"]["City"]);
+        }
+
+        [Fact]
+        public void MultiplePurchaseSavesBothPurchasesLinkedUnderOneKey()
+        {
+            _site.Get("/purchase/multiple");
+            Assert.Equal(HttpStatusCode.Found, _site.Post("/purchase/multiple", _site.Form(("Purchase1.TotalAmount", "20.00"), ("Purchase2.TotalAmount", "30.50"))));
+            string key = _site.Location.Substring(_site.Location.IndexOf("id=") + 3);
+
+            Assert.Equal(new[] { 20.00m, 30.50m }, Linked(key).Select(p => (decimal)p["TotalAmount"]).OrderBy(a => a));
+        }
+
+        [Fact]
+        public void IframePurchaseAnswersTheIntegratedUrlOfItsKey()
+        {
+            _site.Get("/purchase/iframe");
+            Assert.Equal(HttpStatusCode.OK, _site.Post("/purchase/iframe/submit", _site.Form(("TotalAmount", "15.25"))));
+            string url = JToken.Parse(_site.Body).ToString();
+            Assert.StartsWith(SiteClient.SiteUrl + "/integrated/", url);
+
+            Assert.Equal(15.25m, (decimal)PurchaseOfKey(url.Substring(url.LastIndexOf('/') + 1))["TotalAmount"]);
+        }
+
+        [Fact]
+        public void CancelCancelsTheLinkedPurchasesAndReturnsToTheOriginatingSite_ThenTheLookupsRefuseThem()
+        {
+            _site.Get("/purchase/multiple");
+            _site.Post("/purchase/multiple", _site.Form());
+            string key = _site.Location.Substring(_site.Location.IndexOf("id=") + 3);
+
+            Assert.Equal(HttpStatusCode.Found, _site.Get("/purchase/cancel/" + key));
+            Assert.Equal("https://store-test.example/", _site.Location);
+            Assert.All(Linked(key), p => Assert.Equal((int)PurchaseStatus.Cancelled, (int)p["Status"]));
+
+            Assert.Equal(HttpStatusCode.OK, _site.Get("/purchase/cancel/" + key));
+            Assert.Contains("Purchase exists but was cancelled", _site.Body);
+        }
+
+        [Fact]
+        public void AnUnknownKeyIsAnInvalidToken()
+        {
+            _site.Get("/purchase/cancel/nosuchkey");
+            Assert.Contains("Invalid or used token", _site.Body);
+        }
+    }
+}
