@@ -29,11 +29,11 @@ namespace CydaVio.Applications.Payment.Web.AuthorizationUtil
             bool isIframe = httpContext.Session[SessionKeys.IsIframe] != null ? bool.Parse(httpContext.Session[SessionKeys.IsIframe].ToString()) : false;
             string oauth_user_guid_string = "";
             
-            // Outside the iframe flow, the OWIN user must have the user GUID claim. If that claim
-            // is absent, FindFirst returns null and this throws before any logging happens.
+            // Outside the iframe flow, the user GUID comes from the OWIN user's claim. A guest has
+            // no such claim and is judged by its session below.
             if (!isIframe)
             {
-                oauth_user_guid_string = Guid.Parse(httpContext.GetOwinContext().Authentication.User.FindFirst(Globals.UserGuidProperty).Value).ToString();
+                oauth_user_guid_string = httpContext.GetOwinContext().Authentication.User.FindFirst(Globals.UserGuidProperty) is Claim claim ? Guid.Parse(claim.Value).ToString() : "";
             }
 
             // Guest checkout or iframe with UserGuid in session, or an authenticated user

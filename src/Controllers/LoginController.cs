@@ -82,7 +82,7 @@ namespace CydaVio.Applications.Payment.Web.Controllers
                     _log.Info($"[{purchase.ReferenceId}] login successful for user: {b2cUserGuid}");
                 }
 
-                return RedirectToAction("SavedCards", "Payment", new { id });
+                return RedirectToAction("SavedCards", "Payment", new { token = id });
             }
             catch (Exception ex)
             {

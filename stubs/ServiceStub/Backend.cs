@@ -203,12 +203,13 @@ public class Backend
 
     /// <summary>
     /// Saves the payments on their purchase when each tender's own data allows it, or none of them.
-    /// A card tender pays with the saved card that the path names, or else the one that it names itself.
+    /// A tender pays with the card (saved card or gift card) that the path names, or else the one
+    /// that it names itself.
     /// </summary>
     public PaymentResult SavePayments(List<Payment> payments, string cardReferenceId = null)
     {
-        string SavedCardOf(Payment p) => p.Type == TenderTypes.GiftCard ? null : string.IsNullOrEmpty(cardReferenceId) ? p.CardReferenceId : cardReferenceId;
-        var results = payments.Select(p => Check(p, SavedCardOf(p))).ToList();
+        string CardOf(Payment p) => string.IsNullOrEmpty(cardReferenceId) ? p.CardReferenceId : cardReferenceId;
+        var results = payments.Select(p => Check(p, CardOf(p))).ToList();
         var failed = results.FirstOrDefault(r => !r.Success);
         if (failed != null)
         {
@@ -216,7 +217,7 @@ public class Backend
         }
         foreach (var payment in payments)
         {
-            Apply(payment, SavedCardOf(payment));
+            Apply(payment, CardOf(payment));
         }
         return new PaymentResult { Success = true, Message = payments.Any(p => p.FisLoyaltyEligible) ? PremiumPaybackOffer : null };
     }
@@ -240,7 +241,7 @@ public class Backend
                 ok = saved != null ? saved.IsValid() : Luhn(payment.AccountNumber) && NotExpired(payment.ExpirationMonth, payment.ExpirationYear);
                 break;
             case TenderTypes.GiftCard:
-                ok = int.TryParse(payment.CardReferenceId, out int walletId) && user.Wallet.Contains(walletId)
+                ok = int.TryParse(cardReferenceId, out int walletId) && user.Wallet.Contains(walletId)
                     && _giftCards.First(g => g.WalletId == walletId).Balance > 0;
                 break;
             case TenderTypes.PayPalOnly:
@@ -279,7 +280,7 @@ public class Backend
         var user = string.IsNullOrEmpty(purchase.UserGuid) ? null : User(purchase.UserGuid);
         if (payment.Type == TenderTypes.GiftCard)
         {
-            var giftCard = _giftCards.First(g => g.WalletId == int.Parse(payment.CardReferenceId));
+            var giftCard = _giftCards.First(g => g.WalletId == int.Parse(cardReferenceId));
             payment.Amount = Math.Min(payment.Amount, giftCard.Balance);
             giftCard.Balance -= payment.Amount;
         }
@@ -299,7 +300,7 @@ public class Backend
             });
         }
         payment.Id = _nextPaymentId++;
-        payment.CardReferenceId = payment.Type == TenderTypes.GiftCard ? payment.CardReferenceId : cardReferenceId;
+        payment.CardReferenceId = cardReferenceId;
         payment.AccountNumber = payment.AccountNumber?.Length > 4 ? payment.AccountNumber.Substring(payment.AccountNumber.Length - 4) : payment.AccountNumber;
         payment.SecurityCode = null;
         payment.MyPerksEncryptedPin = null;

@@ -21,7 +21,6 @@ namespace Payment.Web.Tests
 
         public static JToken PurchaseOfKey(string key) => SiteClient.Stub("/api/purchase/?k=" + key)["results"];
 
-        private static JArray Linked(string key) => (JArray)SiteClient.Stub("/api/purchase/reference/multiple/" + PurchaseOfKey(key)["ReferenceId"])["results"];
 
         [Fact]
         public void PurchaseFormSavesThePurchaseAndSendsTheShopperToLogin()
@@ -44,7 +43,7 @@ namespace Payment.Web.Tests
             Assert.Equal(HttpStatusCode.Found, _site.Post("/purchase/multiple", _site.Form(("Purchase1.TotalAmount", "20.00"), ("Purchase2.TotalAmount", "30.50"))));
             string key = _site.Location.Substring(_site.Location.IndexOf("id=") + 3);
 
-            Assert.Equal(new[] { 20.00m, 30.50m }, Linked(key).Select(p => (decimal)p["TotalAmount"]).OrderBy(a => a));
+            Assert.Equal(new[] { 20.00m, 30.50m }, Checkout.LinkedPurchases(Checkout.ReferenceOf(key)).Select(p => (decimal)p["TotalAmount"]).OrderBy(a => a));
         }
 
         [Fact]
@@ -67,7 +66,7 @@ namespace Payment.Web.Tests
 
             Assert.Equal(HttpStatusCode.Found, _site.Get("/purchase/cancel/" + key));
             Assert.Equal("https://store-test.example/", _site.Location);
-            Assert.All(Linked(key), p => Assert.Equal((int)PurchaseStatus.Cancelled, (int)p["Status"]));
+            Assert.All(Checkout.LinkedPurchases(Checkout.ReferenceOf(key)), p => Assert.Equal((int)PurchaseStatus.Cancelled, (int)p["Status"]));
 
             Assert.Equal(HttpStatusCode.OK, _site.Get("/purchase/cancel/" + key));
             Assert.Contains("Purchase exists but was cancelled", _site.Body);
