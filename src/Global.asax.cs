@@ -1,7 +1,9 @@
 using System.Web;
+using System.Web.Helpers;
 using System.Web.Mvc;
 using System.Web.Routing;
 using CydaVio.Applications.Payment.Web.AuthorizationUtil;
+using CydaVio.Applications.Payment.Web.Shared;
 
 namespace CydaVio.Applications.Payment.Web
 {
@@ -13,6 +15,9 @@ namespace CydaVio.Applications.Payment.Web
             log4net.Config.XmlConfigurator.Configure();
 
             GlobalFilters.Filters.Add(new NoIframeAttribute());
+
+            // Antiforgery tokens of signed-in shoppers are tied to the user GUID claim.
+            AntiForgeryConfig.UniqueClaimTypeIdentifier = Globals.UserGuidProperty;
 
             // Attribute routes first; /Error and /PremiumPayback have no route attribute and are
             // reached through the conventional route.

@@ -117,6 +117,10 @@ public class Backend
 
     private static string NewKey() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
 
+    /// <summary>A seeded user, by e-mail address or user GUID; null when the seed doesn't know one.</summary>
+    public SeedUser FindUser(string emailOrGuid) =>
+        _users.Values.FirstOrDefault(u => u.Email != null && (string.Equals(u.Email, emailOrGuid, StringComparison.OrdinalIgnoreCase) || string.Equals(u.UserGuid, emailOrGuid, StringComparison.OrdinalIgnoreCase)));
+
     /// <summary>A user that the seed doesn't know starts with no stored ways to pay.</summary>
     public SeedUser User(string userGuid)
     {

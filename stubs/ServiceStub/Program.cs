@@ -1,6 +1,6 @@
 // Stand-in for the back-end services that the site calls and that can't be had here: the payment
 // web API (/api/), the external purchase API (/external/), the store API (/stores/) and the order
-// adapter (/orders/). It answers the verbs, paths and bodies that the site's ServiceHelper and
+// adapter (/orders/), and the sign-in service (/b2c/, see SignIn.cs). It answers the verbs, paths and bodies that the site's ServiceHelper and
 // ConfigSettings send, from the in-memory state of Backend. Listens where --urls says (127.0.0.1).
 using System.Text.RegularExpressions;
 using CydaVio.Business.BlackHawk.Common;
@@ -70,7 +70,7 @@ api.MapPut("/purchase/{referenceId}/fuelperks/{setting}", (string referenceId, b
 api.MapGet("/purchase/resubmitTest/{key}", (string key) => Update(() =>
 {
     var purchases = backend.ByKeyAll(key);
-    purchases?.ForEach(p => { p.Status = PurchaseStatus.FailedPayment; p.PaymentDate = DateTime.Now; });
+    purchases?.ForEach(p => p.Status = PurchaseStatus.FailedPayment);
     return purchases != null;
 }));
 api.MapPost("/purchase/snaprefund/", (EBTRefundRequest refund) => Update(() => backend.SnapRefund(refund.PurchaseReferenceId, refund.Amount)));
@@ -140,5 +140,7 @@ app.MapGet("/stores/{storeNumber:int}", (int storeNumber) =>
 app.MapGet("/orders/{orderId}", (string orderId, HttpRequest request) =>
     string.IsNullOrEmpty(request.Headers["Ocp-Apim-Subscription-Key"]) ? Fail(401, "Subscription key missing")
     : backend.Orders.FirstOrDefault(o => o.orderRefId == orderId || o.georderId.ToString() == orderId) is { } order ? Results.Json(order) : Fail(404, "No order " + orderId));
+
+SignIn.Map(app, backend);
 
 app.Run();

@@ -23,6 +23,39 @@ namespace Payment.Web.Tests
             Assert.Equal(HttpStatusCode.OK, site.Get(site.Location));
         }
 
+        public const string Customer = "test.customer@example.com";
+
+        /// <summary>
+        /// Follows the site's redirects into the sign-in service, signs in as the user there (its
+        /// one-field form) and posts the service's answer back to the site, as the browser does.
+        /// </summary>
+        public static void SignIn(SiteClient site, string user)
+        {
+            while (!site.Location.Contains("/b2c/"))
+            {
+                Assert.Equal(HttpStatusCode.Found, site.Get(site.Location));
+            }
+            Assert.Equal(HttpStatusCode.OK, site.Get(site.Location));
+            string query = string.Join("&", site.Form(("login_hint", user)).Select(f => f.Name + "=" + WebUtility.UrlEncode(f.Value)));
+            Assert.Equal(HttpStatusCode.OK, site.Get(SiteClient.StubUrl + "/b2c/oauth2/v2.0/authorize?" + query));
+            string redirectUri = WebUtility.HtmlDecode(Regex.Match(site.Body, "<form method=\"post\" action=\"([^\"]*)\"").Groups[1].Value);
+            site.Post(redirectUri, site.Form());
+        }
+
+        /// <summary>A purchase of the seeded customer, signed in and opened on the payment page.</summary>
+        public static string SignedInPaymentPage(SiteClient site)
+        {
+            string key = PurchaseEntryTests.NewPurchase(site);
+            Assert.Equal(HttpStatusCode.Found, site.Get("/login/" + key));
+            if (site.Location.Contains("/B2cLogin/"))
+            {
+                SignIn(site, Customer);
+                Assert.Equal(HttpStatusCode.Found, site.Get(site.Location));
+            }
+            Assert.Equal(HttpStatusCode.OK, site.Get(site.Location));
+            return key;
+        }
+
         /// <summary>A guest purchase made through the /purchase form, opened on the payment page.</summary>
         public static string GuestPaymentPage(SiteClient site, params (string Name, string Value)[] changes)
         {

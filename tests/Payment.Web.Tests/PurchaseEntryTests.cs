@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using CydaVio.Business.DigitalCommerce.PaymentModels.Models.Purchases;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -16,7 +17,7 @@ namespace Payment.Web.Tests
         {
             site.Get("/purchase");
             Assert.Equal(HttpStatusCode.Found, site.Post("/purchase", site.Form(changes)));
-            return site.Location.Substring(site.Location.IndexOf("id=") + 3);
+            return Regex.Match(site.Location, "(?:id=|/B2cLogin/)([0-9a-f]+)").Groups[1].Value;
         }
 
         public static JToken PurchaseOfKey(string key) => SiteClient.Stub("/api/purchase/?k=" + key)["results"];
