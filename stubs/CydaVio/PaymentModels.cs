@@ -190,9 +190,13 @@ namespace CydaVio.Business.DigitalCommerce.PaymentModels.Models.Purchases
         }
     }
 
+    /// <summary>A SNAP card entered on the page (its eProtect token) or a saved one, with its PIN.</summary>
     public class EBTBalanceCheck
     {
         public string PurchaseReferenceId { get; set; }
+        public string EProtectSNAPTransactionId { get; set; }
+        public string CardReferenceId { get; set; }
+        public string EProtectSNAPPinToken { get; set; }
         public int ExpirationMonth { get; set; }
         public int ExpirationYear { get; set; }
     }

@@ -282,6 +282,12 @@ public class Backend
     {
         var purchase = ByReference(payment.Purchase.ReferenceId);
         var user = string.IsNullOrEmpty(purchase.UserGuid) ? null : User(purchase.UserGuid);
+        if (payment.Type != TenderTypes.GiftCard && payment.Type != TenderTypes.EBTSYB)
+        {
+            // The other tender pays what the purchase's gift cards and SNAP payments leave.
+            payment.Amount = Math.Max(0, Math.Min(payment.Amount, purchase.TotalAmount - purchase.Payments.Where(p => p.Status != PaymentStatus.Cancelled
+                && (p.Type == TenderTypes.GiftCard || p.Type == TenderTypes.EBTSYB)).Sum(p => p.Amount)));
+        }
         if (payment.Type == TenderTypes.GiftCard)
         {
             var giftCard = _giftCards.First(g => g.WalletId == int.Parse(cardReferenceId));
@@ -339,6 +345,21 @@ public class Backend
     public SnapCardSeed SnapCard(string token, SeedUser user) => string.IsNullOrEmpty(token)
         ? _snapCards.FirstOrDefault(s => s.CardReferenceId == user?.SnapCardReferenceId)
         : _snapCards.FirstOrDefault(s => s.Token == token);
+
+    /// <summary>The balance of a SNAP card entered on the page or saved by the purchase's user, behind its PIN.</summary>
+    public EBTBalanceCheckResponse BalanceInquiry(EBTBalanceCheck check)
+    {
+        var purchase = ByReference(check.PurchaseReferenceId);
+        var user = string.IsNullOrEmpty(purchase?.UserGuid) ? null : User(purchase.UserGuid);
+        var snap = purchase == null ? null : SnapCard(check.EProtectSNAPTransactionId, user);
+        if (snap == null || (string.IsNullOrEmpty(check.EProtectSNAPTransactionId) && snap.CardReferenceId != check.CardReferenceId))
+        {
+            return new EBTBalanceCheckResponse { ResponseCode = "014" };
+        }
+        return snap.Pin == check.EProtectSNAPPinToken
+            ? new EBTBalanceCheckResponse { ResponseCode = "000", Balance = snap.Balance }
+            : new EBTBalanceCheckResponse { ResponseCode = "012" };
+    }
 
     public SavedCard SavedSnapCard(SeedUser user)
     {

@@ -94,12 +94,7 @@ api.MapPut("/payment/acceptReward/{referenceId}", (string referenceId) => Update
 api.MapPut("/payment/declineReward/{referenceId}", (string referenceId) => Update(() => backend.ByReference(referenceId) is Purchase p
     && p.Payments.Where(x => x.FisLoyaltyEligible).All(x => !(x.FisLoyaltyEligible = x.FISCustomerOptIN = false))));
 api.MapPost("/payment/cachedataforuser/{userGuid}", (string userGuid) => Results.Ok());
-api.MapPost("/payment/ebtbalanceinquiry/", (EBTBalanceCheck check) => backend.Locked(() =>
-{
-    var purchase = backend.ByReference(check.PurchaseReferenceId);
-    var snap = purchase == null ? null : backend.SnapCard(null, string.IsNullOrEmpty(purchase.UserGuid) ? null : backend.User(purchase.UserGuid));
-    return Specific(snap == null ? new EBTBalanceCheckResponse { ResponseCode = "014" } : new EBTBalanceCheckResponse { ResponseCode = "000", Balance = snap.Balance });
-}));
+api.MapPost("/payment/ebtbalanceinquiry/", (EBTBalanceCheck check) => Specific(backend.Locked(() => backend.BalanceInquiry(check))));
 api.MapPost("/paypal/create/{referenceId}", (string referenceId) => backend.Locked(() =>
     backend.ByReference(referenceId) == null ? Fail(404, "No purchase " + referenceId) : Results.Json(backend.CreatePayPalPayment(referenceId))));
 api.MapGet("/paypal/token", () => Results.Json(Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24))));

@@ -42,14 +42,14 @@ namespace Payment.Web.Tests
             site.Post(redirectUri, site.Form());
         }
 
-        /// <summary>A purchase of the seeded customer, signed in and opened on the payment page.</summary>
-        public static string SignedInPaymentPage(SiteClient site)
+        /// <summary>A purchase of the seeded user (the customer by default), signed in and opened on the payment page.</summary>
+        public static string SignedInPaymentPage(SiteClient site, string user = Customer, string userGuid = null)
         {
-            string key = PurchaseEntryTests.NewPurchase(site);
+            string key = userGuid == null ? PurchaseEntryTests.NewPurchase(site) : PurchaseEntryTests.NewPurchase(site, ("UserGuid", userGuid));
             Assert.Equal(HttpStatusCode.Found, site.Get("/login/" + key));
             if (site.Location.Contains("/B2cLogin/"))
             {
-                SignIn(site, Customer);
+                SignIn(site, user);
                 Assert.Equal(HttpStatusCode.Found, site.Get(site.Location));
             }
             Assert.Equal(HttpStatusCode.OK, site.Get(site.Location));

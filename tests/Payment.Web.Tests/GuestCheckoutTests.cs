@@ -62,7 +62,7 @@ namespace Payment.Web.Tests
             string key = Checkout.GuestPaymentPage(_site);
 
             Assert.Equal(HttpStatusCode.OK, Checkout.Pay(_site, ("NameOnCard", "")));
-            Assert.Contains("* required", Checkout.Errors(_site));
+            Assert.Matches("id=\"NameOnCard\"[^<]*</label> <span class=\"field-validation-error\">\\* required</span>", _site.Body);
             Checkout.Pay(_site, ("CardNumber", "4111121111111111"));
             Assert.Contains("This card can't be used for this order. Please use another card.", Checkout.Errors(_site));
             Checkout.Pay(_site, ("CardNumber", "5856370000000004"));
