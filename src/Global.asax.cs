@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Threading;
 using System.Web;
 using System.Web.Helpers;
 using System.Web.Mvc;
@@ -23,6 +25,59 @@ namespace CydaVio.Applications.Payment.Web
             // reached through the conventional route.
             RouteTable.Routes.MapMvcAttributeRoutes();
             RouteTable.Routes.MapRoute("Default", "{controller}/{action}/{id}", new { action = "Index", id = UrlParameter.Optional });
+        }
+
+        // Mono's System.Web runs handlers without a synchronization context, so an async action
+        // would resume after its await without HttpContext.Current; this one restores it.
+        protected void Application_PreRequestHandlerExecute()
+        {
+            SynchronizationContext.SetSynchronizationContext(new RequestSynchronizationContext(Context));
+        }
+
+        protected void Application_PostRequestHandlerExecute()
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+        }
+
+        /// <summary>Runs continuations with the request's HttpContext and culture, as ASP.NET's own context does.</summary>
+        private class RequestSynchronizationContext : SynchronizationContext
+        {
+            private readonly HttpContext _context;
+            private readonly CultureInfo _culture = CultureInfo.CurrentCulture, _uiCulture = CultureInfo.CurrentUICulture;
+
+            public RequestSynchronizationContext(HttpContext context)
+            {
+                _context = context;
+            }
+
+            public override SynchronizationContext CreateCopy() => this;
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                ThreadPool.QueueUserWorkItem(_ => Send(callback, state));
+            }
+
+            public override void Send(SendOrPostCallback callback, object state)
+            {
+                HttpContext previous = HttpContext.Current;
+                SynchronizationContext previousContext = Current;
+                CultureInfo culture = CultureInfo.CurrentCulture, uiCulture = CultureInfo.CurrentUICulture;
+                HttpContext.Current = _context;
+                SetSynchronizationContext(this);
+                Thread.CurrentThread.CurrentCulture = _culture;
+                Thread.CurrentThread.CurrentUICulture = _uiCulture;
+                try
+                {
+                    callback(state);
+                }
+                finally
+                {
+                    HttpContext.Current = previous;
+                    SetSynchronizationContext(previousContext);
+                    Thread.CurrentThread.CurrentCulture = culture;
+                    Thread.CurrentThread.CurrentUICulture = uiCulture;
+                }
+            }
         }
     }
 }

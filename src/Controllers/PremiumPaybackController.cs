@@ -13,6 +13,8 @@ namespace CydaVio.Applications.Payment.Web.Controllers
     {
         protected static readonly log4net.ILog _log = log4net.LogManager.GetLogger(typeof(IntegratedPaymentController));
 
+        // The route selects this action itself: by name alone, ErrorController's [HttpGet] Index wins.
+        [Route("PremiumPayback")]
         public ActionResult Index()
         {
             return View();

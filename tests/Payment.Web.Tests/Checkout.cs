@@ -56,6 +56,16 @@ namespace Payment.Web.Tests
             return key;
         }
 
+        /// <summary>A purchase made through /purchase/iframe, opened on the iframe page.</summary>
+        public static string IframePage(SiteClient site, params (string Name, string Value)[] changes)
+        {
+            site.Get("/purchase/iframe");
+            site.Post("/purchase/iframe/submit", site.Form(changes));
+            string url = JToken.Parse(site.Body).ToString();
+            Assert.Equal(HttpStatusCode.OK, site.Get(url));
+            return url.Substring(url.LastIndexOf('/') + 1);
+        }
+
         /// <summary>A guest purchase made through the /purchase form, opened on the payment page.</summary>
         public static string GuestPaymentPage(SiteClient site, params (string Name, string Value)[] changes)
         {

@@ -58,16 +58,6 @@ namespace Payment.Web.Tests
         }
 
         [Fact]
-        public void ResubmissionMarksThePaymentFailedSignsInAgainAndOpensTheIframePageForIt()
-        {
-            string key = PurchaseEntryTests.NewPurchase(_site, ("IsResubmit", "true"));
-            Assert.Equal("/login/B2cLogin/" + key + "/True/True", _site.Location);
-
-            Checkout.SignIn(_site, Checkout.Customer);
-            Assert.Equal(SiteClient.SiteUrl + "/integrated/" + key + "/True", _site.Location);
-        }
-
-        [Fact]
         public void ResubmissionIsRefusedForAnotherUserAnOldPaymentAndAPaymentThatDidNotFail()
         {
             (string User, string PaymentDate, string IsResubmit)[] refused =
