@@ -157,7 +157,6 @@ namespace Microsoft.Owin.Security
         {
             SignOutTypes = authenticationTypes ?? new string[0];
             SignInTicket = null;
-            User = new ClaimsPrincipal(new ClaimsIdentity());
         }
     }
 

@@ -45,6 +45,16 @@ namespace Payment.Web.Tests
         }
 
         [Fact]
+        public void LogErrorWithAUserInSessionLogsTheMessageWithItsCharactersFiltered()
+        {
+            Checkout.GuestPaymentPage(_site);
+            string marker = "UserMarker" + Guid.NewGuid().ToString("N");
+
+            Assert.Equal(HttpStatusCode.OK, _site.Post("/error/logerror", ("Message", marker + " \"undefined\" (line 12); {x}")));
+            Assert.Contains("[" + Guid.Empty + "] Client Side Error: " + marker + " undefined line 12 x.", SiteClient.ReadLog());
+        }
+
+        [Fact]
         public void CspReportIsLoggedAndAnswered204_EvenWhenItIsNotJson()
         {
             string marker = "cspmarker" + Guid.NewGuid().ToString("N");
