@@ -74,6 +74,17 @@ namespace Payment.Web.Tests
         }
 
         [Fact]
+        public void CancelAlsoCancelsThePaymentsOfThePurchase()
+        {
+            string key = Checkout.IframePage(_site, ("UserGuid", "")), referenceId = Checkout.ReferenceOf(key);
+            // The card payment is saved; the premium payback offer waits for an answer.
+            Checkout.Pay(_site);
+
+            Assert.Equal(HttpStatusCode.Found, _site.Get("/purchase/cancel/" + key));
+            Assert.Equal((int)PaymentStatus.Cancelled, (int)SiteClient.Stub("/api/purchase/reference/" + referenceId)["results"]["Payments"].Single()["Status"]);
+        }
+
+        [Fact]
         public void AnUnknownKeyIsAnInvalidToken()
         {
             _site.Get("/purchase/cancel/nosuchkey");
