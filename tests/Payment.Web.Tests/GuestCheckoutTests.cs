@@ -12,12 +12,8 @@ namespace Payment.Web.Tests
         private const string Declined = "Our system can’t complete your order. We’re sorry for the inconvenience.";
         private readonly SiteClient _site = new SiteClient();
 
-        private string LinkedGuestPurchases()
-        {
-            _site.Get("/purchase/multiple");
-            _site.Post("/purchase/multiple", _site.Form(("Purchase1.UserGuid", ""), ("Purchase2.UserGuid", ""), ("Purchase1.TotalAmount", "20.00"), ("Purchase2.TotalAmount", "30.50")));
-            return _site.Location.Substring(_site.Location.IndexOf("id=") + 3);
-        }
+        private string LinkedGuestPurchases() =>
+            PurchaseEntryTests.NewLinkedPurchases(_site, ("Purchase1.UserGuid", ""), ("Purchase2.UserGuid", ""), ("Purchase1.TotalAmount", "20.00"), ("Purchase2.TotalAmount", "30.50"));
 
         [Fact]
         public void GuestLoginStartsAGuestSessionAndOpensThePaymentPage()

@@ -17,8 +17,19 @@ namespace Payment.Web.Tests
         {
             site.Get("/purchase");
             Assert.Equal(HttpStatusCode.Found, site.Post("/purchase", site.Form(changes)));
-            return Regex.Match(site.Location, "(?:id=|/B2cLogin/)([0-9a-f]+)").Groups[1].Value;
+            return KeyOf(site.Location);
         }
+
+        /// <summary>Saves two linked purchases through the /purchase/multiple form and returns their key.</summary>
+        public static string NewLinkedPurchases(SiteClient site, params (string Name, string Value)[] changes)
+        {
+            site.Get("/purchase/multiple");
+            Assert.Equal(HttpStatusCode.Found, site.Post("/purchase/multiple", site.Form(changes)));
+            return KeyOf(site.Location);
+        }
+
+        /// <summary>The key in a login or sign-in redirect.</summary>
+        private static string KeyOf(string location) => Regex.Match(location, "(?:id=|/B2cLogin/)([0-9a-f]+)").Groups[1].Value;
 
         public static JToken PurchaseOfKey(string key) => SiteClient.Stub("/api/purchase/?k=" + key)["results"];
 
@@ -31,7 +42,7 @@ namespace Payment.Web.Tests
 
             Assert.Equal(HttpStatusCode.Found, _site.Post("/purchase", _site.Form(("UserGuid", ""), ("TotalAmount", "12.34"))));
             Assert.StartsWith(SiteClient.SiteUrl + "/login?id=", _site.Location);
-            JToken purchase = PurchaseOfKey(_site.Location.Substring(_site.Location.IndexOf("id=") + 3));
+            JToken purchase = PurchaseOfKey(KeyOf(_site.Location));
             Assert.Equal(12.34m, (decimal)purchase["TotalAmount"]);
             Assert.True(string.IsNullOrEmpty((string)purchase["UserGuid"]));
             Assert.Equal("Cincinnati", (string)purchase["ShippingAddress"]["City"]);
@@ -40,9 +51,7 @@ namespace Payment.Web.Tests
         [Fact]
         public void MultiplePurchaseSavesBothPurchasesLinkedUnderOneKey()
         {
-            _site.Get("/purchase/multiple");
-            Assert.Equal(HttpStatusCode.Found, _site.Post("/purchase/multiple", _site.Form(("Purchase1.TotalAmount", "20.00"), ("Purchase2.TotalAmount", "30.50"))));
-            string key = _site.Location.Substring(_site.Location.IndexOf("id=") + 3);
+            string key = NewLinkedPurchases(_site, ("Purchase1.TotalAmount", "20.00"), ("Purchase2.TotalAmount", "30.50"));
 
             Assert.Equal(new[] { 20.00m, 30.50m }, Checkout.LinkedPurchases(Checkout.ReferenceOf(key)).Select(p => (decimal)p["TotalAmount"]).OrderBy(a => a));
         }
@@ -61,9 +70,7 @@ namespace Payment.Web.Tests
         [Fact]
         public void CancelCancelsTheLinkedPurchasesAndReturnsToTheOriginatingSite_ThenTheLookupsRefuseThem()
         {
-            _site.Get("/purchase/multiple");
-            _site.Post("/purchase/multiple", _site.Form());
-            string key = _site.Location.Substring(_site.Location.IndexOf("id=") + 3);
+            string key = NewLinkedPurchases(_site);
 
             Assert.Equal(HttpStatusCode.Found, _site.Get("/purchase/cancel/" + key));
             Assert.Equal("https://store-test.example/", _site.Location);
