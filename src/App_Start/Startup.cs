@@ -177,11 +177,12 @@ namespace CydaVio.Applications.Payment.Web.App_Start
             properties.Dictionary.TryGetValue(Globals.PurchaseTokenKey, out purchaseToken);
             properties.Dictionary.TryGetValue(Globals.IsResubmissionKey, out isRedirect);
 
-            // The redirect is set, but execution continues; the Parse calls below still run on the
-            // missing values.
+            // Without them the user is sent to the error page and not signed in.
             if (string.IsNullOrEmpty(isIntegrated) || string.IsNullOrEmpty(purchaseToken))
             {
                 notification.Response.Redirect("/Error");
+                notification.HandleResponse();
+                return Task.FromResult(0);
             }
             ILog logger = LogManager.GetLogger(typeof(Startup));
             if (logger != null)

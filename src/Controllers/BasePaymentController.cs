@@ -645,9 +645,8 @@ namespace CydaVio.Applications.Payment.Web.Controllers
                 // returns the generic error.
                 var userGuid = Session[AuthorizationUtil.SessionKeys.UserGUID].ToString();
 
-                // Parsing as numbers drops leading zeros. A 19-digit number above long's maximum
-                // of 9223372036854775807 fails to parse.
-                var isCardNumValid = long.TryParse(num, out long cardNumLong);
+                // Parsing checks that both are numbers; every 19-digit number fits in ulong.
+                var isCardNumValid = ulong.TryParse(num, out ulong cardNumLong);
                 var isCardPinValid = int.TryParse(pin, out int pinInt);
 
                 if (!isCardNumValid || !isCardPinValid)
@@ -657,16 +656,15 @@ namespace CydaVio.Applications.Payment.Web.Controllers
                     return Content("{ \"ErrorMessage\" : \"Unable to Add GiftCard\"}");
                 }
 
-                // Lengths are checked after parsing, so a PIN such as "01234567" becomes 1234567.
-                // Its 7 digits are rejected even though 8 were typed.
-                if (pinInt.ToString().Length != 8 || cardNumLong.ToString().Length != 19)
+                // Lengths are checked on the input as typed, so leading zeros count.
+                if (pin.Length != 8 || num.Length != 19)
                 {
                     logger.ErrorFormat("PaymentController Exception - incoming data for either Pin or Giftcard number is incorrect length: {0}", userGuid);
                     return Content("{ \"ErrorMessage\" : \"Unable to Add GiftCard\"}");
                 }
 
-                // The card number and PIN sent on are the parsed forms, not the raw input.
-                var addCardResponse = ServiceHelper.AddCardToWallet(userGuid, cardNumLong.ToString(), pinInt.ToString());
+                // The card number and PIN are sent on as typed, leading zeros included.
+                var addCardResponse = ServiceHelper.AddCardToWallet(userGuid, num, pin);
 
                 if (addCardResponse.IsAdded)
                 {

@@ -51,7 +51,7 @@ namespace CydaVio.Applications.Payment.Web.Controllers
             return View("Error", new ErrorViewModel(string.Empty, new Exception("Unknown error")));
         }
 
-        [HttpGet]
+        [NonAction]
         public ViewResult Error(ErrorViewModel model)
         {
 
@@ -173,7 +173,7 @@ namespace CydaVio.Applications.Payment.Web.Controllers
                 using (var reader = new StreamReader(Request.InputStream))
                 {
                     JObject jsonObject = Newtonsoft.Json.Linq.JObject.Parse(reader.ReadToEnd());
-                    var pattern = "[a-zA-Z0-9- :]*";
+                    var pattern = "[a-zA-Z0-9- :/.]*";
                     var documentURI = Regex.Match(jsonObject["csp-report"]?["document-uri"]?.ToString(), pattern).ToString();
                     var referer = Regex.Match(jsonObject["csp-report"]?["referrer"]?.ToString(), pattern).ToString();
                     var blockedURI = Regex.Match(jsonObject["csp-report"]?["blocked-uri"]?.ToString(), pattern).ToString();

@@ -249,9 +249,9 @@ namespace CydaVio.Applications.Payment.Web.Controllers
             }
             catch (Exception ex)
             {
-                // A failure is logged at Info level and the response is an empty body, not an
+                // A failure is logged as an error and the response is an empty body, not an
                 // error status.
-                _log.Info(String.Format("PaymentController Exception - PayPalCreate failed"), ex);
+                _log.Error(String.Format("PaymentController Exception - PayPalCreate failed"), ex);
                 return Content("");
             }
 
@@ -287,7 +287,7 @@ namespace CydaVio.Applications.Payment.Web.Controllers
             }
             catch (Exception ex)
             {
-                _log.Info(String.Format("PaymentController Exception - PayPalInit failed"), ex);
+                _log.Error(String.Format("PaymentController Exception - PayPalInit failed"), ex);
                 return Content("");
             }
         }

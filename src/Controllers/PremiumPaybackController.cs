@@ -11,7 +11,7 @@ namespace CydaVio.Applications.Payment.Web.Controllers
 {
     public class PremiumPaybackController : BasePaymentController
     {
-        protected static readonly log4net.ILog _log = log4net.LogManager.GetLogger(typeof(IntegratedPaymentController));
+        protected static readonly log4net.ILog _log = log4net.LogManager.GetLogger(typeof(PremiumPaybackController));
 
         // The route selects this action itself: by name alone, ErrorController's [HttpGet] Index wins.
         [Route("PremiumPayback")]

@@ -57,6 +57,7 @@ namespace CydaVio.Applications.Payment.Web.Models
             // A null address leaves every field null, giving an empty form.
             if (addressModel != null)
             {
+                AddressId = addressModel.Id;
                 LineOne = addressModel.LineOne;
                 LineTwo = addressModel.LineTwo;
                 City = addressModel.City;

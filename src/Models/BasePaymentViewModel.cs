@@ -497,8 +497,8 @@ namespace CydaVio.Applications.Payment.Web.Models
                 (Gratuity > 0 ? 1 : 0);
 
             // Fuel perks are loaded only for banners whose code appears in this setting. The
-            // setting must be present, and the first purchase must have a banner code.
-            if (ConfigurationManager.AppSettings["ShowFuelperksIntegrated"].ToString().Contains(purchases.First().BannerCode))
+            // setting must be present; a purchase without a banner code gets none.
+            if (purchases.First().BannerCode != null && ConfigurationManager.AppSettings["ShowFuelperksIntegrated"].ToString().Contains(purchases.First().BannerCode))
             {
                 PerksResponse fuelPerks = ServiceHelper.GetFuelPerks(purchases.First().UserGuid);
 
@@ -534,7 +534,7 @@ namespace CydaVio.Applications.Payment.Web.Models
             // This is a substring test on the configured text, not a list lookup, so a banner code
             // that appears inside a longer entry also matches. The setting falls back to an empty
             // string when absent, which matches no non-empty banner.
-            AllowMyPerksPay = MppBanners.Contains(p.BannerCode);
+            AllowMyPerksPay = p.BannerCode != null && MppBanners.Contains(p.BannerCode);
 
             // When My Perks Pay is listed in the team-member-only setting, shoppers not flagged as
             // team members lose it even on an enabled banner.

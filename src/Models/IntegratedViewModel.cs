@@ -26,13 +26,13 @@ namespace CydaVio.Applications.Payment.Web.Models
         {
             var purchase = purchases.First();
             //allow paypal?
-            AllowPayPal = ConfigurationManager.AppSettings["AllowPayPalIntegrated"].ToString().Contains(purchase.BannerCode);
+            AllowPayPal = purchase.BannerCode != null && ConfigurationManager.AppSettings["AllowPayPalIntegrated"].ToString().Contains(purchase.BannerCode);
 
             //allow masterpass?
-            AllowMasterPass = ConfigurationManager.AppSettings["AllowMasterPassIntegrated"].ToString().Contains(purchase.BannerCode);
+            AllowMasterPass = purchase.BannerCode != null && ConfigurationManager.AppSettings["AllowMasterPassIntegrated"].ToString().Contains(purchase.BannerCode);
 
             //allow ApplePay?
-            AllowApplePay = ConfigurationManager.AppSettings["AllowApplePayIntegrated"].ToString().Contains(purchase.BannerCode);
+            AllowApplePay = purchase.BannerCode != null && ConfigurationManager.AppSettings["AllowApplePayIntegrated"].ToString().Contains(purchase.BannerCode);
 
             //if purchase is Team Members only, don't allow Apple Pay
             if (AllowApplePay && TeamMemberOnlyPaymentChoices.Contains(PaymentModels.PaymentChoice.AppleVisaCheckout) && !purchase.IsTeamMember)
@@ -43,7 +43,7 @@ namespace CydaVio.Applications.Payment.Web.Models
             //allow gift cards?
             if (!IsGuest)
             {
-                AllowGiftCards = ConfigurationManager.AppSettings["AllowGiftCardsIntegrated"].ToString().Contains(purchase.BannerCode);
+                AllowGiftCards = purchase.BannerCode != null && ConfigurationManager.AppSettings["AllowGiftCardsIntegrated"].ToString().Contains(purchase.BannerCode);
             }
             else
             {
@@ -53,7 +53,7 @@ namespace CydaVio.Applications.Payment.Web.Models
             MaxAllowedGiftCards = Convert.ToInt32(ConfigurationManager.AppSettings["MaxAllowedGiftCardsIntegrated"]);
 
             //show fuelperks?
-            ShowFuelperks = ConfigurationManager.AppSettings["ShowFuelperksIntegrated"].ToString().Contains(purchase.BannerCode);
+            ShowFuelperks = purchase.BannerCode != null && ConfigurationManager.AppSettings["ShowFuelperksIntegrated"].ToString().Contains(purchase.BannerCode);
 
             if (String.IsNullOrWhiteSpace(purchase.InternalOrderId))
             {

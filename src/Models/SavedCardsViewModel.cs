@@ -24,18 +24,18 @@ namespace CydaVio.Applications.Payment.Web.Models
         {
             var purchase = purchases.First();
             //allow paypal?
-            AllowPayPal = ConfigurationManager.AppSettings["AllowPayPal"].ToString().Contains(purchase.BannerCode);
+            AllowPayPal = purchase.BannerCode != null && ConfigurationManager.AppSettings["AllowPayPal"].ToString().Contains(purchase.BannerCode);
 
             //allow masterpass?
-            AllowMasterPass = ConfigurationManager.AppSettings["AllowMasterPass"].ToString().Contains(purchase.BannerCode);
+            AllowMasterPass = purchase.BannerCode != null && ConfigurationManager.AppSettings["AllowMasterPass"].ToString().Contains(purchase.BannerCode);
 
             //allow ApplePay?
-            AllowApplePay = ConfigurationManager.AppSettings["AllowApplePay"].ToString().Contains(purchase.BannerCode);
+            AllowApplePay = purchase.BannerCode != null && ConfigurationManager.AppSettings["AllowApplePay"].ToString().Contains(purchase.BannerCode);
 
             //allow gift cards?
             if (!IsGuest)
             {
-                AllowGiftCards = ConfigurationManager.AppSettings["AllowGiftCards"].ToString().Contains(purchase.BannerCode);
+                AllowGiftCards = purchase.BannerCode != null && ConfigurationManager.AppSettings["AllowGiftCards"].ToString().Contains(purchase.BannerCode);
             }
             else
             {

@@ -83,7 +83,7 @@ namespace CydaVio.Applications.Payment.Web.Shared
                 {
                     #region FuelPerks Perks
                     //only update if a payment is attempted
-                    if (_showFuelPerksIframeSetting.Contains(p.BannerCode) && p.UseFuelPerks != useFuelPerks)
+                    if (p.BannerCode != null && _showFuelPerksIframeSetting.Contains(p.BannerCode) && p.UseFuelPerks != useFuelPerks)
                     {
                         ServiceHelper.UpdatePurchaseFuelPerks(p.ReferenceId, useFuelPerks);
                     }
@@ -92,9 +92,8 @@ namespace CydaVio.Applications.Payment.Web.Shared
                     {
                         PaymentModels.Models.Purchases.Payment secondaryPayment = new PaymentModels.Models.Purchases.Payment();
 
-                        // Built before the null check further down. If p.Payments is null, Where
-                        // throws here and control goes to the catch block.
-                        var paymentsToCancel = p.Payments.Where(x => x.Status == PaymentModels.Models.Purchases.PaymentStatus.Pending || x.Status == PaymentModels.Models.Purchases.PaymentStatus.InReview).ToList();
+                        // Null when p.Payments is null; the check below looks at p.Payments first.
+                        var paymentsToCancel = p.Payments?.Where(x => x.Status == PaymentModels.Models.Purchases.PaymentStatus.Pending || x.Status == PaymentModels.Models.Purchases.PaymentStatus.InReview).ToList();
 
                         //If here on auth, then the payment needs to be cancelled first
                         //Except if it is a snap payment, in that case it can be used for multiple purchases
@@ -252,7 +251,7 @@ namespace CydaVio.Applications.Payment.Web.Shared
                 {
                     #region FuelPerks Perks
                     //only update if a payment is attempted
-                    if (_showFuelPerksIframeSetting.Contains(p.BannerCode) && p.UseFuelPerks != useFuelPerks)
+                    if (p.BannerCode != null && _showFuelPerksIframeSetting.Contains(p.BannerCode) && p.UseFuelPerks != useFuelPerks)
                     {
                         ServiceHelper.UpdatePurchaseFuelPerks(p.ReferenceId, useFuelPerks);
                     }
@@ -260,7 +259,7 @@ namespace CydaVio.Applications.Payment.Web.Shared
                     if (success)
                     {
                         var transactionIds = new List<Business.DigitalCommerce.PaymentModels.Models.Purchases.Payment>();
-                        var paymentsToCancel = p.Payments.Where(x => x.Status == PaymentModels.Models.Purchases.PaymentStatus.Pending || x.Status == PaymentModels.Models.Purchases.PaymentStatus.InReview).ToList();
+                        var paymentsToCancel = p.Payments?.Where(x => x.Status == PaymentModels.Models.Purchases.PaymentStatus.Pending || x.Status == PaymentModels.Models.Purchases.PaymentStatus.InReview).ToList();
                         foreach (var payment in payments)
                         {
                             PaymentModels.Models.Purchases.Payment secondaryPayment = new PaymentModels.Models.Purchases.Payment();
@@ -285,6 +284,7 @@ namespace CydaVio.Applications.Payment.Web.Shared
                             // the loop each tender holds the values of the last purchase it was
                             // applied to.
                             secondaryPayment = payment;
+                            secondaryPayment.FisLoyaltyEligible = payment.FisLoyaltyEligible && payment.PPBEligibleAmount >= 10.01m;
 
                             if (payment.Type != PaymentModels.Models.Purchases.TenderTypes.EBTSYB) secondaryPayment.Amount = p.TotalAmount;
                             // Gift cards keep their own CardReferenceId. Every other tender is
@@ -630,7 +630,7 @@ namespace CydaVio.Applications.Payment.Web.Shared
         {
             // Look for a proxy address first
             string UserHostAddress = request.UserHostAddress;
-            var _ipAddress = request.ServerVariables["X_FORWARDED_FOR"];
+            var _ipAddress = request.ServerVariables["HTTP_X_FORWARDED_FOR"];
 
             var user_IPAddress = "";
 

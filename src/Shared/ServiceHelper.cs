@@ -32,14 +32,17 @@ namespace CydaVio.Applications.Payment.Web.Shared
     {
         protected static readonly log4net.ILog _log = log4net.LogManager.GetLogger(typeof(ServiceHelper));
 
+        // One handler, and so one pool of connections, serves every client.
+        private static readonly HttpClientHandler _handler = new HttpClientHandler();
+
         /// <summary>
-        /// Builds a new client for every call, with Basic authentication from the "PaymentService"
-        /// credential. The header value is the Base64 of "user:password" in ASCII, so user "a" with
-        /// password "b" gives "YTpi".
+        /// Builds a new client over the shared handler for every call, with Basic authentication
+        /// from the "PaymentService" credential. The header value is the Base64 of "user:password"
+        /// in ASCII, so user "a" with password "b" gives "YTpi".
         /// </summary>
         private static HttpClient GetClient()
         {
-            var client = new HttpClient();
+            var client = new HttpClient(_handler, false);
             var credentials = GENetworkCredential.GetFromConfigCredentialsByName("PaymentService");
             // ASCII turns any non-ASCII character in the user name or password into '?', so the
             // credential must stay ASCII.
@@ -54,7 +57,7 @@ namespace CydaVio.Applications.Payment.Web.Shared
             {
                 // This client carries no Basic header, so the store service is called without the
                 // payment credential.
-                HttpClient client = new HttpClient();
+                HttpClient client = new HttpClient(_handler, false);
                 // Callers get this empty model, not null, when the service answers with a
                 // non-success status.
                 var noStore = new LocationModel();
@@ -174,7 +177,7 @@ namespace CydaVio.Applications.Payment.Web.Shared
                 // Deserializing before the status check keeps the service's own Message for a
                 // rejected payment. If the body is not valid JSON, the default object with Success
                 // = false is returned instead.
-                response = JsonConvert.DeserializeObject<PaymentSaveResponse>(responseStr);
+                response = JsonConvert.DeserializeObject<PaymentSaveResponse>(responseStr) ?? response;
                 // On a non-success status this throws, and the catch only logs. The deserialized
                 // body, with whatever Success value the service sent, is still returned.
                 ProcessResponse(result);
@@ -204,7 +207,7 @@ namespace CydaVio.Applications.Payment.Web.Shared
 
             try
             {
-                response = JsonConvert.DeserializeObject<PaymentSaveResponse>(responseStr);
+                response = JsonConvert.DeserializeObject<PaymentSaveResponse>(responseStr) ?? response;
                 ProcessResponse(result);
             }
             catch (Exception)
@@ -260,7 +263,7 @@ namespace CydaVio.Applications.Payment.Web.Shared
 
             try
             {
-                response = JsonConvert.DeserializeObject<PaymentSaveResponse>(responseStr);
+                response = JsonConvert.DeserializeObject<PaymentSaveResponse>(responseStr) ?? response;
                 ProcessResponse(result);
             }
             catch (Exception)
@@ -579,7 +582,7 @@ namespace CydaVio.Applications.Payment.Web.Shared
             var purchases = GetLinkedPurchasesByReference(referenceId);
             foreach (var purchase in purchases)
             {
-             var response = GetClient().PutAsJsonAsync(ServiceUrls.ServiceBase + ServiceUrls.Purchase + purchase.ReferenceId + "/status/" + PurchaseStatus.Cancelled.ToString(), PurchaseStatus.PendingPayment).Result;
+             var response = GetClient().PutAsJsonAsync(ServiceUrls.ServiceBase + ServiceUrls.Purchase + purchase.ReferenceId + "/status/" + PurchaseStatus.Cancelled.ToString(), PurchaseStatus.Cancelled).Result;
 
                 ProcessResponse(response);
 

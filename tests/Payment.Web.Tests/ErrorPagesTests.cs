@@ -32,6 +32,8 @@ namespace Payment.Web.Tests
         {
             Assert.Equal(HttpStatusCode.OK, _site.Get("/Error"));
             Assert.Contains("Unknown error", _site.Body);
+            Assert.Equal(HttpStatusCode.OK, _site.Get("/Error/Error"));
+            Assert.Contains("Unknown error", _site.Body);
         }
 
         [Fact]
@@ -57,7 +59,7 @@ namespace Payment.Web.Tests
         [Fact]
         public void CspReportIsLoggedAndAnswered204_EvenWhenItIsNotJson()
         {
-            string marker = "cspmarker" + Guid.NewGuid().ToString("N");
+            string marker = "http://127.0.0.1:8080/payment/cspmarker" + Guid.NewGuid().ToString("N");
             Assert.Equal(HttpStatusCode.NoContent, _site.PostRaw("/error/logCSPViolationError", "{\"csp-report\":{\"document-uri\":\"" + marker + "\",\"referrer\":\"\",\"blocked-uri\":\"inline\"}}", "application/csp-report"));
             Assert.Contains("Page: " + marker, SiteClient.ReadLog());
 

@@ -25,6 +25,18 @@ namespace Payment.Web.Tests
             Assert.Equal(HttpStatusCode.OK, _site.Get(_site.Location));
             Assert.Contains("<title>Payment</title>", _site.Body);
             Assert.Contains("class=\"total\">$47.88<", _site.Body);
+
+            Checkout.GuestPaymentPage(_site, ("BannerCode", ""));
+            Assert.Contains("<title>Payment</title>", _site.Body);
+            Assert.Equal(HttpStatusCode.Found, Checkout.Pay(_site));
+        }
+
+        [Fact]
+        public void PaymentPageRecordsTheClientAddressThatTheProxyForwarded()
+        {
+            _site.Headers.Add("X-Forwarded-For", "198.51.100.7");
+            string key = Checkout.GuestPaymentPage(_site, ("CustomerIPAddress", ""));
+            Assert.Equal("198.51.100.7", (string)PurchaseEntryTests.PurchaseOfKey(key)["CustomerIPAddress"]);
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
@@ -24,6 +25,7 @@ namespace Payment.Web.Tests
 
         public HttpResponseMessage Response { get; private set; }
         public string Body { get; private set; }
+        public HttpRequestHeaders Headers => _http.DefaultRequestHeaders;
 
         public HttpStatusCode Get(string url) => Send(new HttpRequestMessage(HttpMethod.Get, Absolute(url)));
 

@@ -35,6 +35,9 @@ namespace Payment.Web.Tests
             _site.Post("/payment/RemoveFromWallet/", ("CGid", "1005"));
             _site.Get("/payment/methods/" + key);
             Assert.DoesNotContain("Gift card ending 1005", _site.Body);
+
+            _site.Post("/payment/AddToWallet/", ("num", "6006491234567891006"), ("pin", "06600660"));
+            Assert.Contains("\"id\":1006", _site.Body);
         }
 
         [Fact]
