@@ -646,8 +646,8 @@ namespace CydaVio.Applications.Payment.Web.Controllers
                 var userGuid = Session[AuthorizationUtil.SessionKeys.UserGUID].ToString();
 
                 // Parsing checks that both are numbers; every 19-digit number fits in ulong.
-                var isCardNumValid = ulong.TryParse(num, out ulong cardNumLong);
-                var isCardPinValid = int.TryParse(pin, out int pinInt);
+                var isCardNumValid = ulong.TryParse(num, out _);
+                var isCardPinValid = int.TryParse(pin, out _);
 
                 if (!isCardNumValid || !isCardPinValid)
                 {
