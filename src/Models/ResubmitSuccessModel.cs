@@ -47,7 +47,7 @@ namespace CydaVio.Applications.Payment.Web.Models
 
             ResubOrderTotal = purchase.TotalAmount;
 
-            var OrderAdapterResponse = ServiceHelper.OrderAdaoterGetOrderInfo(purchase.OriginatingSiteOrderId);
+            var OrderAdapterResponse = ServiceHelper.OrderAdapterGetOrderInfo(purchase.OriginatingSiteOrderId);
 
             if (OrderAdapterResponse.phone.Length == 10)
             {

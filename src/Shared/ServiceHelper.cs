@@ -775,7 +775,7 @@ namespace CydaVio.Applications.Payment.Web.Shared
             return balanceCheckResponse;
         }
 
-        public static OrderAdapterResponse OrderAdaoterGetOrderInfo(string orderId)
+        public static OrderAdapterResponse OrderAdapterGetOrderInfo(string orderId)
         {
             try
             {
