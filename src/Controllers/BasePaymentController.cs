@@ -402,8 +402,7 @@ namespace CydaVio.Applications.Payment.Web.Controllers
             }
             else
             {
-                PaymentSaveResponse SnapPaymentSaveResp = PaymentHelper.SavePayment(PaymentHelper.CreateEBTPayment(model), referenceId, model.UseFuelPerks, String.Empty);
-                return SnapPaymentSaveResp;              
+                return PaymentHelper.SavePayment(PaymentHelper.CreateEBTPayment(model), referenceId, model.UseFuelPerks, String.Empty);
             }
 
         }
@@ -711,7 +710,7 @@ namespace CydaVio.Applications.Payment.Web.Controllers
             }
             catch (Exception ex)
             {
-                logger.Info(string.Format("PaymentController Exception - Remove gift card from wallet failed"), ex);
+                logger.Info("PaymentController Exception - Remove gift card from wallet failed", ex);
                 return Content("");
             }
         }

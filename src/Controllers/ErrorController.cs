@@ -157,7 +157,7 @@ namespace CydaVio.Applications.Payment.Web.Controllers
                 var safeMessage = "";
                 foreach (Match match in errorMessage)
                 {
-                    safeMessage += (match.Value.ToString());
+                    safeMessage += match.Value;
                 }
                 _log.ErrorFormat("[{0}] Client Side Error: {1}. Browser: {2} {3}.{4}", Session[AuthorizationUtil.SessionKeys.UserGUID].ToString(), safeMessage, Request.Browser.Id, Request.Browser.MajorVersion, Request.Browser.MinorVersion);
             }
@@ -172,7 +172,7 @@ namespace CydaVio.Applications.Payment.Web.Controllers
             {
                 using (var reader = new StreamReader(Request.InputStream))
                 {
-                    JObject jsonObject = Newtonsoft.Json.Linq.JObject.Parse(reader.ReadToEnd());
+                    JObject jsonObject = JObject.Parse(reader.ReadToEnd());
                     var pattern = "[a-zA-Z0-9- :/.]*";
                     var documentURI = Regex.Match(jsonObject["csp-report"]?["document-uri"]?.ToString(), pattern).ToString();
                     var referer = Regex.Match(jsonObject["csp-report"]?["referrer"]?.ToString(), pattern).ToString();
@@ -180,7 +180,7 @@ namespace CydaVio.Applications.Payment.Web.Controllers
                     _log.ErrorFormat("Failed to load script: {0} blocked by Content Security Policy. Page: {1}, Initiated By: {2}.", blockedURI, documentURI, referer);
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // Parsing or field errors are logged rather than thrown, so a malformed report
                 // still gets a 204.

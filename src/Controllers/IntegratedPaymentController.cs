@@ -255,7 +255,7 @@ namespace CydaVio.Applications.Payment.Web.Controllers
                     var saveResponse = new PaymentSaveResponse();
                     if (jsonSaveSuccessful)
                     {
-                        saveResponse = PaymentHelper.SavePayments(paymentsToSave, referenceId, model.UseFuelPerks == true, choice == PaymentChoice.SavedCard ? model.SelectedCard : "");
+                        saveResponse = PaymentHelper.SavePayments(paymentsToSave, referenceId, model.UseFuelPerks, choice == PaymentChoice.SavedCard ? model.SelectedCard : "");
                         jsonSaveSuccessful = saveResponse.Success;
                     }
 
@@ -280,7 +280,7 @@ namespace CydaVio.Applications.Payment.Web.Controllers
                         paymentToSave.PPBEligibleAmount = 0; //assume excludeSNAP = true
                     }
 
-                    var response = PaymentHelper.SavePayment(paymentToSave, referenceId, model.UseFuelPerks == true, choice == PaymentChoice.SavedCard ? model.SelectedCard : "");
+                    var response = PaymentHelper.SavePayment(paymentToSave, referenceId, model.UseFuelPerks, choice == PaymentChoice.SavedCard ? model.SelectedCard : "");
                     jsonSaveSuccessful = response.Success;
                     // Under Authorize v1 the order is reversed: the payment is saved first, and
                     // the SNAP refund is tried only after a successful save. When this refund
@@ -335,9 +335,9 @@ namespace CydaVio.Applications.Payment.Web.Controllers
                         // converts to 0. The lockout start is stamped on every failure past the
                         // allowed count. For example, with 3 attempts allowed, the 4th failure
                         // sets it.
-                        var failCount = System.Convert.ToInt32(Session[Dcom.Account.AuthorizationUtil.SessionKeys.FailedCardAttempts]);
+                        var failCount = Convert.ToInt32(Session[Dcom.Account.AuthorizationUtil.SessionKeys.FailedCardAttempts]);
                         Session[Dcom.Account.AuthorizationUtil.SessionKeys.FailedCardAttempts] = ++failCount;
-                        if (failCount > CydaVio.Applications.Payment.Web.Configuration.Settings.CardValidationAttemptsAllowed)
+                        if (failCount > Settings.CardValidationAttemptsAllowed)
                         {
                             Session[Dcom.Account.AuthorizationUtil.SessionKeys.CardValidationLockoutStart] = DateTime.Now;
                         }

@@ -51,7 +51,6 @@ namespace CydaVio.Applications.Payment.Web.Controllers
                 {
                     Task.Run(delegate {
                         ServiceHelper.CacheFraudData(purchase.UserGuid);
-                        return;
                     }).ConfigureAwait(false);
                     
                     string b2cUserGuid = null;

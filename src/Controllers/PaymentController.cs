@@ -71,10 +71,8 @@ namespace CydaVio.Applications.Payment.Web.Controllers
                     // difference in case or format does not cause a mismatch. A claim value that
                     // is null or malformed throws here, and the catch below turns that into the
                     // error page.
-                    Guid userGuidFormattedLower = Guid.Parse(purchase.UserGuid);
-                    string userGuidFormattedLowerString = userGuidFormattedLower.ToString().ToLower();
-                    userGuidFormattedLower = Guid.Parse(userGuidRaw);
-                    if (userGuidFormattedLowerString != userGuidFormattedLower.ToString().ToLower())
+                    string purchaseUserGuid = Guid.Parse(purchase.UserGuid).ToString().ToLower();
+                    if (purchaseUserGuid != Guid.Parse(userGuidRaw).ToString().ToLower())
                     {
                         //logged in user does not match purchase user
                         _log.Warn(String.Format("[{0}] PaymentController loading saved cards failure - logged in user doesn't match purchase user - PurchaseUser:{1} LoggedInUser:{2}",
@@ -251,7 +249,7 @@ namespace CydaVio.Applications.Payment.Web.Controllers
             {
                 // A failure is logged as an error and the response is an empty body, not an
                 // error status.
-                _log.Error(String.Format("PaymentController Exception - PayPalCreate failed"), ex);
+                _log.Error("PaymentController Exception - PayPalCreate failed", ex);
                 return Content("");
             }
 
@@ -287,7 +285,7 @@ namespace CydaVio.Applications.Payment.Web.Controllers
             }
             catch (Exception ex)
             {
-                _log.Error(String.Format("PaymentController Exception - PayPalInit failed"), ex);
+                _log.Error("PaymentController Exception - PayPalInit failed", ex);
                 return Content("");
             }
         }
@@ -303,7 +301,7 @@ namespace CydaVio.Applications.Payment.Web.Controllers
             }
             catch (Exception ex)
             {
-                _log.Error(String.Format("PaymentController Exception - ApplePaySession failed"), ex);
+                _log.Error("PaymentController Exception - ApplePaySession failed", ex);
                 return Json("", JsonRequestBehavior.AllowGet);
             }
         }

@@ -326,7 +326,7 @@ namespace CydaVio.Applications.Payment.Web.Models
             var cards = new List<SavedCard>();
             var giftCards = new List<GiftCardAccount>();
 
-            var paymentMethods = (PaymentMethods)null;
+            PaymentMethods paymentMethods = null;
 
             // Every step after this uses the first linked purchase, so the reference must resolve
             // to at least one purchase; an empty list throws here.
@@ -403,22 +403,13 @@ namespace CydaVio.Applications.Payment.Web.Models
             TokenNoEscapes = tokenNoEscapes;
             SavedCreditCards = cards;
             SavedGiftCards = giftCards;
-            decimal totalGiftBalances;
+            GiftCardsTotal = 0;
 
-            totalGiftBalances = 0;
-
-            GiftCardsTotal = totalGiftBalances;
-
-            // The running total is kept in GiftCardsTotal while totalGiftBalances holds only the
-            // current card's balance. A card with no balance adds 0, and an empty list leaves the
-            // total at 0 rather than null.
+            // A card with no balance adds 0, and an empty list leaves the total at 0 rather than
+            // null.
             foreach (var gc in giftCards)
             {
-                var cd = gc.CardDetails;
-                var temp = GiftCardsTotal;
-                totalGiftBalances = cd.Balance ?? 0;
-
-                GiftCardsTotal = temp + totalGiftBalances;
+                GiftCardsTotal += gc.CardDetails.Balance ?? 0;
             }
 
             PaymentChoice = cards.Any() ? PaymentChoice.SavedCard : PaymentChoice.NewCard;
@@ -515,7 +506,7 @@ namespace CydaVio.Applications.Payment.Web.Models
                         IsMyPerks = fuelPerks.PerksEnrollmentDetail.IsMyPerksHousehold || fuelPerks.PerksEnrollmentDetail.IsMyPerksProHousehold;
                         // For a My Perks enrollment, the dollars-off amount replaces the current
                         // fuel perks value set above.
-                        FuelPerksDiscountValue = (double)(double)(fuelPerks.MyPerksDollarsOff ?? 0);
+                        FuelPerksDiscountValue = (double)(fuelPerks.MyPerksDollarsOff ?? 0);
                     }
 
                     if (fuelPerks.CurrentPerksPoints != null)

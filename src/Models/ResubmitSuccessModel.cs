@@ -85,8 +85,7 @@ namespace CydaVio.Applications.Payment.Web.Models
 
                 if (storeNumber != null && storeNumber != Configuration.Settings.MFCLocation)
                 {
-                    LocationModel storeLocation = new LocationModel();
-                    storeLocation = ServiceHelper.GetStoreInfo(storeNumber.Value);
+                    LocationModel storeLocation = ServiceHelper.GetStoreInfo(storeNumber.Value);
 
                     ResubAddressLocationName = storeLocation.Name != null ? storeLocation.Name.ToString() : "";
 

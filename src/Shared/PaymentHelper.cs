@@ -47,9 +47,8 @@ namespace CydaVio.Applications.Payment.Web.Shared
             PaymentSaveResponse response = new PaymentSaveResponse();
             try
             {
-                var success = true;
                 var purchases = ServiceHelper.GetLinkedPurchasesByReference(referenceId);
-                success = purchases != null && purchases.Any() ? true : false;
+                var success = purchases != null && purchases.Any();
 
 
                 var isPrimary = false;
@@ -168,7 +167,7 @@ namespace CydaVio.Applications.Payment.Web.Shared
                             secondaryPayment.CardType = payment.CardType;
                             // A primary save never stores the card, so the card is saved at most
                             // once even when several linked purchases are paid.
-                            secondaryPayment.SaveCreditCard = isPrimary == true ? false : payment.SaveCreditCard;
+                            secondaryPayment.SaveCreditCard = isPrimary ? false : payment.SaveCreditCard;
 
                             response = ServiceHelper.SavePayment(secondaryPayment, isPrimary);
                             success = response.Success;
@@ -223,9 +222,8 @@ namespace CydaVio.Applications.Payment.Web.Shared
             PaymentSaveResponse response = new PaymentSaveResponse();
             try
             {
-                var success = true;
                 var purchases = ServiceHelper.GetLinkedPurchasesByReference(referenceId);
-                success = purchases != null && purchases.Any() ? true : false;
+                var success = purchases != null && purchases.Any();
                 var PPBStoreConfig = ConfigurationManager.AppSettings["PPBEligibleStores"].ToString();
 
                 if (ConfigurationManager.AppSettings["PPBEligibleBanners"].Split(',').Contains(purchases.First().BannerCode))
@@ -262,7 +260,6 @@ namespace CydaVio.Applications.Payment.Web.Shared
                         var paymentsToCancel = p.Payments?.Where(x => x.Status == PaymentModels.Models.Purchases.PaymentStatus.Pending || x.Status == PaymentModels.Models.Purchases.PaymentStatus.InReview).ToList();
                         foreach (var payment in payments)
                         {
-                            PaymentModels.Models.Purchases.Payment secondaryPayment = new PaymentModels.Models.Purchases.Payment();
                             //If here on auth, then the payment needs to be cancelled first
                             //Except if it is a snap payment, in that case it can be used for multiple purchases
                             //Except if it is an ebt pin payment that is applied on a second purchase screen when payment option is changed.
@@ -283,7 +280,7 @@ namespace CydaVio.Applications.Payment.Web.Shared
                             // CardReferenceId and Purchase are overwritten on every pass, so after
                             // the loop each tender holds the values of the last purchase it was
                             // applied to.
-                            secondaryPayment = payment;
+                            PaymentModels.Models.Purchases.Payment secondaryPayment = payment;
                             secondaryPayment.FisLoyaltyEligible = payment.FisLoyaltyEligible && payment.PPBEligibleAmount >= 10.01m;
 
                             if (payment.Type != PaymentModels.Models.Purchases.TenderTypes.EBTSYB) secondaryPayment.Amount = p.TotalAmount;

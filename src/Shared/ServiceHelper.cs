@@ -67,7 +67,7 @@ namespace CydaVio.Applications.Payment.Web.Shared
 
                 // The body is read before this check so that the error log below can include it.
                 if(storeResponse.IsSuccessStatusCode)
-                    return JsonConvert.DeserializeObject<CydaVio.Business.DigitalCommerce.Common.Models.SpecificResponseContainer<CydaVio.Business.DigitalCommerce.Common.Models.Locations.LocationModel>>(result).results;
+                    return JsonConvert.DeserializeObject<SpecificResponseContainer<LocationModel>>(result).results;
 
                 _log.Error($"ServiceHelper - GetStoreInfo StoreNumber: {storeNumber} Response: " + storeResponse.StatusCode.ToString() + ": " + storeResponse.ReasonPhrase + " --- " + result);
 
@@ -219,8 +219,7 @@ namespace CydaVio.Applications.Payment.Web.Shared
         }
 
         /// <summary>
-        /// Returns false instead of throwing when the refund request is rejected. The response body
-        /// is read but never used.
+        /// Returns false instead of throwing when the refund request is rejected.
         /// </summary>
         public static bool SNAPRefund(string referenceId, decimal amount)
         {
@@ -234,7 +233,6 @@ namespace CydaVio.Applications.Payment.Web.Shared
 
             try
             {
-                var responseStr = result.Content.ReadAsStringAsync().Result;
                 ProcessResponse(result);
                 response = true;
             }
@@ -781,11 +779,11 @@ namespace CydaVio.Applications.Payment.Web.Shared
             {
                 // Uses its own client with the gateway subscription-key header instead of the
                 // Basic credential, and disposes it after the call.
-                using (var client = new System.Net.Http.HttpClient())
+                using (var client = new HttpClient())
                 {
-                    var uri = new System.Uri(ServiceUrls.OrderAdapterUrl + orderId);
+                    var uri = new Uri(ServiceUrls.OrderAdapterUrl + orderId);
 
-                    var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, uri);
+                    var request = new HttpRequestMessage(HttpMethod.Get, uri);
 
                     request.Headers.Add("Ocp-Apim-Subscription-Key", Settings.OrderAdapterSubscriptionKey);
 
@@ -793,8 +791,7 @@ namespace CydaVio.Applications.Payment.Web.Shared
 
                     if (responseTask.IsSuccessStatusCode)
                     {
-                        var orderResult = JsonConvert.DeserializeObject<OrderAdapterResponse>(responseTask.Content.ReadAsStringAsync().Result);
-                        return orderResult;
+                        return JsonConvert.DeserializeObject<OrderAdapterResponse>(responseTask.Content.ReadAsStringAsync().Result);
                     }
                     else
                     {
