@@ -208,15 +208,14 @@ namespace CydaVio.Applications.Payment.Web.Controllers
                 }
                 model.SNAPEligibleAmount = storedPurchase.SNAPEligibleAmount;
 
-                AuthSetting IsAuthorizeV2Enabled = 0;
                 // If the setting is missing or unparsable, TryParse leaves the value at 0, and
                 // that value matches neither Beta nor TeamMember.
-                System.Enum.TryParse<AuthSetting>(ConfigSettings.GetSetting("AuthPhase2Enabled"), out IsAuthorizeV2Enabled);
+                Enum.TryParse(ConfigSettings.GetSetting("AuthPhase2Enabled"), out AuthSetting authorizeV2Setting);
 
                 // Authorize v2 is chosen by any one of these: the Beta setting, the TeamMember
                 // setting for team members, a store list of "*", or the store number appearing in
                 // the comma-separated store list. Anything else falls back to v1.
-                if (IsAuthorizeV2Enabled == AuthSetting.Beta || (IsAuthorizeV2Enabled == AuthSetting.TeamMember && model.IsTeamMember)
+                if (authorizeV2Setting == AuthSetting.Beta || (authorizeV2Setting == AuthSetting.TeamMember && model.IsTeamMember)
                     || ConfigSettings.GetSetting("AuthPhase2StoreNumber").Trim() == "*"
                     || ConfigSettings.GetSetting("AuthPhase2StoreNumber").Split(',').Select(p => p.Trim()).Contains(model.StoreNumber))
                 {                   

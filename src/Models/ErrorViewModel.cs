@@ -32,12 +32,12 @@ namespace CydaVio.Applications.Payment.Web.Models
         public bool? IsResubmit { get; set; }
 
         public ErrorViewModel() { }
-        public ErrorViewModel(string destinationUrl)
+        public ErrorViewModel(string originatingSite)
         {
-            OriginatingSite = destinationUrl;
+            OriginatingSite = originatingSite;
         }
 
-        public ErrorViewModel(string destinationUrl, Exception ex)
+        public ErrorViewModel(string originatingSite, Exception ex)
         {
             Exception = ex;
             string exMsgs = "";
@@ -50,7 +50,7 @@ namespace CydaVio.Applications.Payment.Web.Models
                 newEx = newEx.InnerException;
             }
             while (newEx != null && counter <= 3);
-            OriginatingSite = destinationUrl;
+            OriginatingSite = originatingSite;
             Message = exMsgs;
             
         }

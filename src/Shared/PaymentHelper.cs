@@ -256,7 +256,7 @@ namespace CydaVio.Applications.Payment.Web.Shared
                     #endregion
                     if (success)
                     {
-                        var transactionIds = new List<Business.DigitalCommerce.PaymentModels.Models.Purchases.Payment>();
+                        var purchasePayments = new List<Business.DigitalCommerce.PaymentModels.Models.Purchases.Payment>();
                         var paymentsToCancel = p.Payments?.Where(x => x.Status == PaymentModels.Models.Purchases.PaymentStatus.Pending || x.Status == PaymentModels.Models.Purchases.PaymentStatus.InReview).ToList();
                         foreach (var payment in payments)
                         {
@@ -298,9 +298,9 @@ namespace CydaVio.Applications.Payment.Web.Shared
                                 secondaryPayment.NameOnCard = purchases.First().CustomerEmail.Replace('_', ' ');
                             }
 
-                            transactionIds.Add(secondaryPayment);
+                            purchasePayments.Add(secondaryPayment);
                         }
-                        response = ServiceHelper.SaveAllPayments(transactionIds, p);
+                        response = ServiceHelper.SaveAllPayments(purchasePayments, p);
                         success = response.Success;
 
                         if (!String.IsNullOrEmpty(response.Message))
@@ -626,35 +626,35 @@ namespace CydaVio.Applications.Payment.Web.Shared
         public static string GetUserIPAddress(HttpRequestBase request)
         {
             // Look for a proxy address first
-            string UserHostAddress = request.UserHostAddress;
-            var _ipAddress = request.ServerVariables["HTTP_X_FORWARDED_FOR"];
+            string userHostAddress = request.UserHostAddress;
+            var forwardedFor = request.ServerVariables["HTTP_X_FORWARDED_FOR"];
 
-            var user_IPAddress = "";
+            var ipAddress = "";
 
             // If there is no proxy, get the standard remote address
-            if (_ipAddress == null)
+            if (forwardedFor == null)
             {
-                user_IPAddress = UserHostAddress;
+                ipAddress = userHostAddress;
             }
             else
             {
-                user_IPAddress = _ipAddress;
+                ipAddress = forwardedFor;
                 // Only the last comma-separated entry is kept, without trimming, so "a, b" gives "
                 // b". A comma at position 0 does not trigger the split.
-                if (user_IPAddress.IndexOf(",") > 0)
+                if (ipAddress.IndexOf(",") > 0)
                 {
-                    string[] ipRange = user_IPAddress.Split(',');
-                    user_IPAddress = ipRange[ipRange.Length - 1];
+                    string[] ipRange = ipAddress.Split(',');
+                    ipAddress = ipRange[ipRange.Length - 1];
                 }
             }
 
             // The IPv6 loopback is reported as the IPv4 loopback so that local requests look the
             // same in both cases.
-            if (user_IPAddress == "::1")
+            if (ipAddress == "::1")
             {
-                user_IPAddress = "127.0.0.1";
+                ipAddress = "127.0.0.1";
             }
-            return user_IPAddress;
+            return ipAddress;
         }
 
         /// <summary>

@@ -756,12 +756,12 @@ namespace CydaVio.Applications.Payment.Web.Shared
         {
             EBTBalanceCheckResponse balanceCheckResponse = null;
             
-            var availableCardsResponse = GetClient().PostAsJsonAsync(ServiceUrls.ServiceBase + ServiceUrls.Payment + ServiceUrls.EBTBalanceInquiry, balanceCheck).Result;
-            var result = availableCardsResponse.Content.ReadAsStringAsync().Result;
+            var response = GetClient().PostAsJsonAsync(ServiceUrls.ServiceBase + ServiceUrls.Payment + ServiceUrls.EBTBalanceInquiry, balanceCheck).Result;
+            var result = response.Content.ReadAsStringAsync().Result;
             
-            if (!availableCardsResponse.IsSuccessStatusCode)
+            if (!response.IsSuccessStatusCode)
             {                
-                _log.Error($"[{balanceCheck.PurchaseReferenceId}]Failed EBTBalanceInquiry: {availableCardsResponse.StatusCode} : {availableCardsResponse.ReasonPhrase} --- {result}");
+                _log.Error($"[{balanceCheck.PurchaseReferenceId}]Failed EBTBalanceInquiry: {response.StatusCode} : {response.ReasonPhrase} --- {result}");
 
                 // A ResponseCode of "-1" marks a failed inquiry call, so callers can tell it apart
                 // from a balance the service returned.
@@ -787,15 +787,15 @@ namespace CydaVio.Applications.Payment.Web.Shared
 
                     request.Headers.Add("Ocp-Apim-Subscription-Key", Settings.OrderAdapterSubscriptionKey);
 
-                    var responseTask = client.SendAsync(request).Result;
+                    var response = client.SendAsync(request).Result;
 
-                    if (responseTask.IsSuccessStatusCode)
+                    if (response.IsSuccessStatusCode)
                     {
-                        return JsonConvert.DeserializeObject<OrderAdapterResponse>(responseTask.Content.ReadAsStringAsync().Result);
+                        return JsonConvert.DeserializeObject<OrderAdapterResponse>(response.Content.ReadAsStringAsync().Result);
                     }
                     else
                     {
-                        _log.Error($"Failed to get order info from OrderAdapter, OrderId: {orderId}, StatusCode: {responseTask.StatusCode}, ReasonPhrase: {responseTask.ReasonPhrase}");
+                        _log.Error($"Failed to get order info from OrderAdapter, OrderId: {orderId}, StatusCode: {response.StatusCode}, ReasonPhrase: {response.ReasonPhrase}");
                         // A non-success status returns an empty response. Only exceptions are
                         // logged and rethrown.
                         return new OrderAdapterResponse();
