@@ -142,7 +142,7 @@ namespace CydaVio.Applications.Payment.Web.Controllers
             return Json(response);
         }
 
-        #endregion common passthrough methods
+        #endregion common methods
 
         /// <summary>
         ///     Validates the incoming data and creates a Payment object from the supplied values
@@ -625,7 +625,7 @@ namespace CydaVio.Applications.Payment.Web.Controllers
                 return isIntegrated ? IntegratedError(new ErrorViewModel(originatingSite, ex)) : Error(new ErrorViewModel(originatingSite, ex));
             }
         }
-        #endregion common methods
+        #endregion EBT Card
 
         #region Gift Card Handling Methods
 
