@@ -21,8 +21,8 @@ namespace CydaVio.Applications.Payment.Web
             // Antiforgery tokens of signed-in shoppers are tied to the user GUID claim.
             AntiForgeryConfig.UniqueClaimTypeIdentifier = Globals.UserGuidProperty;
 
-            // Attribute routes first; /Error and /PremiumPayback have no route attribute and are
-            // reached through the conventional route.
+            // Attribute routes first; /Error has no route attribute and is reached through the
+            // conventional route.
             RouteTable.Routes.MapMvcAttributeRoutes();
             RouteTable.Routes.MapRoute("Default", "{controller}/{action}/{id}", new { action = "Index", id = UrlParameter.Optional });
         }
