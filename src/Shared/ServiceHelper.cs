@@ -32,8 +32,9 @@ namespace CydaVio.Applications.Payment.Web.Shared
     {
         protected static readonly log4net.ILog _log = log4net.LogManager.GetLogger(typeof(ServiceHelper));
 
-        // One handler, and so one pool of connections, serves every client.
-        private static readonly HttpClientHandler _handler = new HttpClientHandler();
+        // One handler, and so one pool of connections, serves every client. It keeps no cookies, so
+        // no call sends back what an earlier call, for another shopper, was answered with.
+        private static readonly HttpClientHandler _handler = new HttpClientHandler { UseCookies = false };
 
         /// <summary>
         /// Builds a new client over the shared handler for every call, with Basic authentication
