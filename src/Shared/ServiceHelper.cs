@@ -778,9 +778,9 @@ namespace CydaVio.Applications.Payment.Web.Shared
         {
             try
             {
-                // Uses its own client with the gateway subscription-key header instead of the
-                // Basic credential, and disposes it after the call.
-                using (var client = new HttpClient())
+                // Uses its own client over the shared handler, with the gateway subscription-key
+                // header instead of the Basic credential, and disposes the client after the call.
+                using (var client = new HttpClient(_handler, false))
                 {
                     var uri = new Uri(ServiceUrls.OrderAdapterUrl + orderId);
 
