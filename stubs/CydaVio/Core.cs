@@ -29,11 +29,11 @@ namespace CydaVio.Core.Network
         {
             var credentials = (NameValueCollection)ConfigurationManager.GetSection("networkCredentials");
             string value = credentials?[name];
-            if (value == null || value.IndexOf(':') < 0)
+            int colon = value?.IndexOf(':') ?? -1;
+            if (colon < 0)
             {
                 throw new ConfigurationErrorsException("No network credential named " + name);
             }
-            int colon = value.IndexOf(':');
             return new GENetworkCredential(value.Substring(0, colon), value.Substring(colon + 1));
         }
     }

@@ -131,6 +131,12 @@ public class Backend
         return user;
     }
 
+    /// <summary>The purchase's user; null for a guest purchase.</summary>
+    private SeedUser OwnerOf(Purchase purchase) => string.IsNullOrEmpty(purchase?.UserGuid) ? null : User(purchase.UserGuid);
+
+    /// <summary>The first six and last four digits, with the ones between starred.</summary>
+    private static string Mask(string number) => number.Substring(0, 6) + new string('*', number.Length - 10) + number.Substring(number.Length - 4);
+
     #region Purchases and keys
 
     /// <summary>Purchases saved together are linked and share one key.</summary>
@@ -144,7 +150,7 @@ public class Backend
             purchase.ReferenceId = Guid.NewGuid().ToString();
             purchase.Status = 0;
             purchase.Payments = new List<Payment>();
-            var user = string.IsNullOrEmpty(purchase.UserGuid) ? null : User(purchase.UserGuid);
+            var user = OwnerOf(purchase);
             purchase.IsTeamMember = user?.IsTeamMember ?? false;
             purchase.SavedSNAPCardCount = user?.SnapCardReferenceId != null ? 1 : 0;
             purchase.SNAPEligibleAmount = SnapEligibleAmount(purchase.PurchaseItems);
@@ -233,7 +239,7 @@ public class Backend
         {
             return new PaymentResult { Message = "Unknown purchase" };
         }
-        var user = string.IsNullOrEmpty(purchase.UserGuid) ? new SeedUser() : User(purchase.UserGuid);
+        var user = OwnerOf(purchase) ?? new SeedUser();
         bool ok;
         switch (payment.Type)
         {
@@ -281,7 +287,7 @@ public class Backend
     private void Apply(Payment payment, string cardReferenceId)
     {
         var purchase = ByReference(payment.Purchase.ReferenceId);
-        var user = string.IsNullOrEmpty(purchase.UserGuid) ? null : User(purchase.UserGuid);
+        var user = OwnerOf(purchase);
         if (payment.Type != TenderTypes.GiftCard && payment.Type != TenderTypes.EBTSYB)
         {
             // The other tender pays what the purchase's gift cards and SNAP payments leave.
@@ -303,7 +309,7 @@ public class Backend
             user.SavedCards.Add(new SavedCard
             {
                 CardReferenceId = "card-" + Guid.NewGuid().ToString("N").Substring(0, 12),
-                CreditCardNumberMasked = payment.AccountNumber.Substring(0, 6) + new string('*', payment.AccountNumber.Length - 10) + payment.AccountNumber.Substring(payment.AccountNumber.Length - 4),
+                CreditCardNumberMasked = Mask(payment.AccountNumber),
                 CardType = CreditCard.GetCardType(payment.AccountNumber),
                 ExpirationMonth = payment.ExpirationMonth,
                 ExpirationYear = payment.ExpirationYear,
@@ -350,7 +356,7 @@ public class Backend
     public EBTBalanceCheckResponse BalanceInquiry(EBTBalanceCheck check)
     {
         var purchase = ByReference(check.PurchaseReferenceId);
-        var user = string.IsNullOrEmpty(purchase?.UserGuid) ? null : User(purchase.UserGuid);
+        var user = OwnerOf(purchase);
         var snap = purchase == null ? null : SnapCard(check.EProtectSNAPTransactionId, user);
         if (snap == null || (string.IsNullOrEmpty(check.EProtectSNAPTransactionId) && snap.CardReferenceId != check.CardReferenceId))
         {
@@ -364,7 +370,7 @@ public class Backend
     public SavedCard SavedSnapCard(SeedUser user)
     {
         var snap = SnapCard(null, user);
-        return snap == null ? null : new SavedCard { CardReferenceId = snap.CardReferenceId, CreditCardNumberMasked = snap.Number.Substring(0, 6) + "******" + snap.Number.Substring(snap.Number.Length - 4), CardType = CardTypes.EBT, ExpirationMonth = 10, ExpirationYear = 2030 };
+        return snap == null ? null : new SavedCard { CardReferenceId = snap.CardReferenceId, CreditCardNumberMasked = Mask(snap.Number), CardType = CardTypes.EBT, ExpirationMonth = 10, ExpirationYear = 2030 };
     }
 
     private string DecryptPin(string encryptedPin)
@@ -398,7 +404,7 @@ public class Backend
         }
         var previous = ByReference(purchase.PreviousPurchaseReferenceId);
         var snapPayment = previous.Payments.Last(p => p.Type == TenderTypes.EBTSYB && p.Status != PaymentStatus.Cancelled);
-        var user = string.IsNullOrEmpty(previous.UserGuid) ? null : User(previous.UserGuid);
+        var user = OwnerOf(previous);
         SnapCard(snapPayment.EProtectSNAPTransactionId, user).Balance += amount;
         purchase.ExistingSNAPAmount -= amount;
         return true;
