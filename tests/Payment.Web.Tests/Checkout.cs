@@ -88,6 +88,8 @@ namespace Payment.Web.Tests
         /// <summary>The purchase's reference id; the key is refused once the purchase is paid.</summary>
         public static string ReferenceOf(string key) => (string)PurchaseEntryTests.PurchaseOfKey(key)["ReferenceId"];
 
+        public static JToken PurchaseOfReference(string referenceId) => SiteClient.Stub("/api/purchase/reference/" + referenceId)["results"];
+
         public static JArray LinkedPurchases(string referenceId) => (JArray)SiteClient.Stub("/api/purchase/reference/multiple/" + referenceId)["results"];
     }
 }

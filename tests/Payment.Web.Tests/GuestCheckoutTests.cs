@@ -106,6 +106,6 @@ namespace Payment.Web.Tests
             Assert.Equal(HttpStatusCode.Forbidden, new SiteClient().Get("/payment/methods/" + key));
         }
 
-        private static Newtonsoft.Json.Linq.JToken PaymentsOf(string key) => SiteClient.Stub("/api/purchase/reference/" + Checkout.ReferenceOf(key))["results"]["Payments"];
+        private static Newtonsoft.Json.Linq.JToken PaymentsOf(string key) => Checkout.PurchaseOfReference(Checkout.ReferenceOf(key))["Payments"];
     }
 }

@@ -13,8 +13,6 @@ namespace Payment.Web.Tests
         private static readonly (string, string)[] SmallOrder = { ("TotalAmount", "9.50"), ("PurchaseItems", "") };
         private readonly SiteClient _site = new SiteClient();
 
-        private static JToken Purchase(string referenceId) => SiteClient.Stub("/api/purchase/reference/" + referenceId)["results"];
-
         private static (string, string)[] Snap(string card, string pin, string amount) =>
             new[] { ("EProtectSNAPCardTransactionId", card), ("EProtectSNAPPinTransactionId", "pin-transaction"), ("EProtectSNAPCheckoutPin", pin), ("SNAPAmount", amount) };
 
@@ -45,9 +43,9 @@ namespace Payment.Web.Tests
             Assert.Equal(HttpStatusCode.OK, Checkout.Pay(_site));
             Assert.Contains("Opt in to Premium Payback", _site.Body);
             ChoosePremiumPayback(true);
-            var payment = Purchase(referenceId)["Payments"].Single();
+            var payment = Checkout.PurchaseOfReference(referenceId)["Payments"].Single();
             Assert.True((bool)payment["FISCustomerOptIN"]);
-            Assert.Equal((int)PurchaseStatus.PendingPayment, (int)Purchase(referenceId)["Status"]);
+            Assert.Equal((int)PurchaseStatus.PendingPayment, (int)Checkout.PurchaseOfReference(referenceId)["Status"]);
 
             Assert.Equal(HttpStatusCode.Forbidden, _site.Get("/integrated/" + key));
         }
@@ -61,7 +59,7 @@ namespace Payment.Web.Tests
 
             Checkout.Pay(_site, Snap(null, "4321", "4.00").Concat(new[] { ("GCCheckbox", "1002") }).ToArray());
             ChoosePremiumPayback(false);
-            var payments = (JArray)Purchase(referenceId)["Payments"];
+            var payments = (JArray)Checkout.PurchaseOfReference(referenceId)["Payments"];
             Assert.Equal(new[] { ((int)TenderTypes.GiftCard, 10.00m), ((int)TenderTypes.EBTSYB, 4.00m), ((int)TenderTypes.CreditCardAuth, 33.88m) },
                 payments.Select(p => ((int)p["Type"], (decimal)p["Amount"])));
             Assert.All(payments, p => Assert.False((bool)p["FisLoyaltyEligible"]));
@@ -101,7 +99,7 @@ namespace Payment.Web.Tests
             Assert.Equal(HttpStatusCode.Found, Checkout.Pay(_site));
 
             // 2.00 applied, 1.00 now eligible: 1.00 goes back to the SNAP card.
-            Assert.Equal(1.00m, (decimal)Purchase(edited)["ExistingSNAPAmount"]);
+            Assert.Equal(1.00m, (decimal)Checkout.PurchaseOfReference(edited)["ExistingSNAPAmount"]);
         }
 
         [Fact]
@@ -113,7 +111,7 @@ namespace Payment.Web.Tests
             Assert.Equal(HttpStatusCode.OK, Checkout.Pay(_site, ("PaymentChoice", "MyPerksPayDirect"), ("myPerksPayPIN", "1111")));
             Assert.Equal(new[] { "Our system can’t complete your order. We’re sorry for the inconvenience." }, Checkout.Errors(_site));
             Assert.Equal(HttpStatusCode.Found, Checkout.Pay(_site, ("PaymentChoice", "MyPerksPayDirect"), ("myPerksPayPIN", "2468")));
-            Assert.Equal((int)TenderTypes.MyPerksPayDirectPay, (int)Purchase(referenceId)["Payments"].Single()["Type"]);
+            Assert.Equal((int)TenderTypes.MyPerksPayDirectPay, (int)Checkout.PurchaseOfReference(referenceId)["Payments"].Single()["Type"]);
         }
 
         private void Resubmit(params (string Name, string Value)[] changes)

@@ -88,7 +88,7 @@ namespace Payment.Web.Tests
             Checkout.Pay(_site);
 
             Assert.Equal(HttpStatusCode.Found, _site.Get("/purchase/cancel/" + key));
-            Assert.Equal((int)PaymentStatus.Cancelled, (int)SiteClient.Stub("/api/purchase/reference/" + referenceId)["results"]["Payments"].Single()["Status"]);
+            Assert.Equal((int)PaymentStatus.Cancelled, (int)Checkout.PurchaseOfReference(referenceId)["Payments"].Single()["Status"]);
         }
 
         [Fact]

@@ -27,7 +27,7 @@ namespace Payment.Web.Tests
 
             Assert.Equal(HttpStatusCode.Found, Checkout.Pay(_site, ("PaymentChoice", "SavedCard"), ("SelectedCard", "card-visa-1111"), ("cvv", "123")));
             Assert.Equal("https://grocery-staging.example/", _site.Location);
-            Assert.Equal("card-visa-1111", (string)SiteClient.Stub("/api/purchase/reference/" + referenceId)["results"]["Payments"][0]["CardReferenceId"]);
+            Assert.Equal("card-visa-1111", (string)Checkout.PurchaseOfReference(referenceId)["Payments"][0]["CardReferenceId"]);
         }
 
         [Fact]

@@ -16,7 +16,7 @@ namespace Payment.Web.Tests
 
         private string Token => Regex.Match(_site.Body, "name=\"TokenNoEscapes\" type=\"hidden\" value=\"([^\"]*)\"").Groups[1].Value;
 
-        private static JArray PaymentsOf(string referenceId) => (JArray)SiteClient.Stub("/api/purchase/reference/" + referenceId)["results"]["Payments"];
+        private static JArray PaymentsOf(string referenceId) => (JArray)Checkout.PurchaseOfReference(referenceId)["Payments"];
 
         [Fact]
         public void GiftCardsJoinAndLeaveTheUsersWallet_OnBothPages()
